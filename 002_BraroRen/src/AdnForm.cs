@@ -506,7 +506,7 @@ namespace BraroRen
             Ui.WhileHidden<object>(this, () => {
                 FramePicker.PickedRef r = FramePicker.PickBlock("속성 블록 도곽을 선택하세요", null, true);
                 if (r == null) return null;
-                List<string> tags = FramePicker.AttrsOf(r.Id);
+                List<KeyValuePair<string, string>> tags = FramePicker.AttrsOf(r.Id);
                 // An attribute frame stores no cell rectangle. The chosen tags take its place.
                 using (AdnAttrForm f = new AdnAttrForm(tags)) {
                     if (Ui.Show(f) != WinFormsDialogResult.OK) return null;

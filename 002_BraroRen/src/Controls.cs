@@ -27,7 +27,7 @@ namespace BraroRen {
             Graphics g = e.Graphics;
             // Scale relative to 96 DPI. At 120 DPI s is 1.25, so the stripe is 4 px wide and the
             // caption starts 15 px in.
-            float s = DeviceDpi / 96f;
+            float s = e.Graphics.DpiX / 96f;
             g.Clear(BackColor);
             using (Pen p = new Pen(Ui.Edge)) {
                 g.DrawRectangle(p, 0, 0, Width - 1, Height - 1);
@@ -109,7 +109,7 @@ namespace BraroRen {
         }
         protected override void OnPaint(PaintEventArgs e) {
             Graphics g = e.Graphics;
-            float s = DeviceDpi / 96f;
+            float s = e.Graphics.DpiX / 96f;
             g.Clear(Ui.Navy);
             int amber = Math.Max(3, (int)Math.Round(3 * s));
             int by = Height - amber;

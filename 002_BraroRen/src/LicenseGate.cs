@@ -9,6 +9,7 @@ using Autodesk.AutoCAD.GraphicsInterface;
 using Autodesk.AutoCAD.PlottingServices;
 using Autodesk.AutoCAD.Publishing;
 using Autodesk.AutoCAD.Runtime;
+using Exception = System.Exception;
 using Autodesk.AutoCAD.Windows;
 
 namespace BraroRen
