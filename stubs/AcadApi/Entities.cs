@@ -518,13 +518,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override void WriteRec(Rec r)
         {
             base.WriteRec(r);
-            r.Set("center", CenterPoint); r.Set("w", Width); r.Set("h", Height); r.Set("number", Number);
+            r.Set("center", CenterPoint); r.Set("width", Width); r.Set("height", Height); r.Set("number", Number);
             r.Set("viewcenter", ViewCenter); r.Set("viewheight", ViewHeight);
         }
         internal override void ReadRec(Rec r)
         {
             base.ReadRec(r);
-            CenterPoint = r.P3("center"); Width = r.Num("w"); Height = r.Num("h"); Number = (int)r.Num("number");
+            CenterPoint = r.P3("center"); Width = r.Num("width"); Height = r.Num("height"); Number = (int)r.Num("number");
             ViewCenter = r.P2("viewcenter"); ViewHeight = r.Num("viewheight");
         }
     }

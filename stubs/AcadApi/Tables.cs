@@ -85,14 +85,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
             base.WriteRec(r);
             r.Set("center", CenterPoint); r.Set("target", Target);
             r.Set("dir", new Point3d(ViewDirection.X, ViewDirection.Y, ViewDirection.Z));
-            r.Set("w", Width); r.Set("h", Height); r.Set("twist", ViewTwist); r.Set("paper", IsPaperspaceView);
+            r.Set("width", Width); r.Set("height", Height); r.Set("twist", ViewTwist); r.Set("paper", IsPaperspaceView);
         }
         internal override void ReadRec(Rec r)
         {
             base.ReadRec(r);
             CenterPoint = r.P2("center"); Target = r.P3("target");
             Point3d d = r.P3("dir", new Point3d(0, 0, 1)); ViewDirection = new Vector3d(d.X, d.Y, d.Z);
-            Width = r.Num("w"); Height = r.Num("h"); ViewTwist = r.Num("twist"); IsPaperspaceView = r.Bool("paper");
+            Width = r.Num("width"); Height = r.Num("height"); ViewTwist = r.Num("twist"); IsPaperspaceView = r.Bool("paper");
         }
     }
 
