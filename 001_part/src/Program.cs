@@ -147,7 +147,8 @@ static class Program
 
     public static List<Acad> Detect()
     {
-        Dictionary<string, string[]> map = new Dictionary<string, string[]>
+        // Registry key names are case-insensitive (Mono's registry hands them back in lower case).
+        Dictionary<string, string[]> map = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase)
         {
             {"R24.1", new string[]{"2022", "net48_2022"}}, {"R24.2", new string[]{"2023", "net48_2023"}}, {"R24.3", new string[]{"2024", "net48_2024"}},
             {"R25.0", new string[]{"2025", "net8_2025"}}, {"R25.1", new string[]{"2026", "net8_2026"}},
