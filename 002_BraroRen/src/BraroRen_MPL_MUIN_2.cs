@@ -154,6 +154,8 @@ namespace BraroRen
                             }
                             catch { ext = new Extents3d(); }
 
+                            double sx = s.SX, sy = s.Uniform ? s.SX : s.SY, sz = s.Uniform ? s.SX : s.SZ;
+
                             Point3d pos = Point3d.Origin;
                             if (s.Base == 1)
                             {
@@ -167,14 +169,14 @@ namespace BraroRen
                             else if (s.Base == 2 && extOk)
                             {
                                 int xc = s.XCount > 0 ? s.XCount : int.MaxValue;
-                                double w = ext.MaxPoint.X - ext.MinPoint.X;
-                                double h = ext.MaxPoint.Y - ext.MinPoint.Y;
-                                // Aligns the file's left edge with curX and its top edge with
+                                double w = (ext.MaxPoint.X - ext.MinPoint.X) * sx;
+                                double h = (ext.MaxPoint.Y - ext.MinPoint.Y) * sy;
+                                // Aligns the file's scaled left edge with curX and its top edge with
                                 // curY. With extents (10,5)-(110,85), XGap 20 and curX 0, the
                                 // position is (-10,-85) and the next curX is 120. A wrap lowers
                                 // curY by the tallest height in the row plus YGap.
-                                pos = new Point3d(curX - ext.MinPoint.X,
-                                                  curY - ext.MaxPoint.Y, 0);
+                                pos = new Point3d(curX - ext.MinPoint.X * sx,
+                                                  curY - ext.MaxPoint.Y * sy, 0);
                                 curX += w + s.XGap;
                                 rowH = Math.Max(rowH, h);
                                 col++;
@@ -185,8 +187,6 @@ namespace BraroRen
                                     rowH = 0;
                                 }
                             }
-
-                            double sx = s.SX, sy = s.Uniform ? s.SX : s.SY, sz = s.Uniform ? s.SX : s.SZ;
 
                             using (Transaction tr = destDb.TransactionManager.StartTransaction())
                             {

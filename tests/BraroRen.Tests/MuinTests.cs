@@ -70,6 +70,11 @@ namespace BraroRen.Tests
 
             // Left edges at 0 and 100+20, top edges at 0; the second row is the row height (80) plus 50 lower.
             foreach (string s in new[] { "l1 -10,-85", "e 0,0", "l2 110,-85", "l3 -10,-215" }) Assert.Contains(s, MsInserts);
+
+            // At scale 2 the scaled extents set the edges and the spacing.
+            Host.Open(Host.Sample());
+            Run(new MuinSettings { Kind = 0, Base = 2, XCount = 2, XGap = 20, Explode = false, SX = 2 }, f[0], f[2]);
+            foreach (string s in new[] { "l1 -20,-170", "l2 200,-170" }) Assert.Contains(s, MsInserts);
         }
 
         [Fact]
