@@ -166,6 +166,7 @@ namespace BraroRen
         void Load()
         {
             list.Items2.Clear();
+            list.Items2.AddRange(state.LastList.Select(p => new DwgItem { Path = p }));
             Parts.FillLayers(cbLayer, S.Layer);
             Parts.FillColors(cbColor, S.Color);
             Parts.FillStyles(cbFont, S.Font);

@@ -130,6 +130,7 @@ namespace BraroRen
             // Invariant culture keeps a '.' decimal separator, so a tolerance of 10 shows as
             // "10.0" on every locale.
             txtTol.Text = S.Tol.ToString("0.0", CultureInfo.InvariantCulture);
+            list.Items2.AddRange(state.LastList.Select(p => new DwgItem { Path = p }));
             // Runs once the dialog is visible. The active drawing is added only when the restored
             // list is empty, so a saved list is left untouched.
             Shown += (s, e) =>

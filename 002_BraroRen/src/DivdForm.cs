@@ -150,6 +150,7 @@ namespace BraroRen
             numDig.Value = Math.Max(1, Math.Min(9, S.Digits));
             lblFrame.Text = string.IsNullOrEmpty(S.Frame.BlockName) ? "없음" : S.Frame.BlockName;
             RefreshPhrase();
+            list.Items2.AddRange(state.LastList.Select(p => new DwgItem { Path = p }));
             Shown += delegate
             {
                 // If nothing is listed when the dialog appears, the active drawing is added, so a

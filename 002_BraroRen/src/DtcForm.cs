@@ -164,6 +164,7 @@ namespace BraroRen
         void LoadUi()
         {
             list.Items2.Clear();
+            list.Items2.AddRange(state.LastList.Select(p => new DwgItem { Path = p }));
             FillCols(0);
             numMul.Value = Math.Max(1, Math.Min(100000, S.Multiplier));
             Parts.FillLayers(cbLineLayer, S.LineLayer);
