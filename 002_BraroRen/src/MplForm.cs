@@ -531,6 +531,9 @@ namespace BraroRen
       list.Items2 = keep;
       list.Refresh2();
       txtFavName.Text = f.Name;
+      // LoadFromSettings clears the combo's selection; it is put back so the delete button finds
+      // the loaded favorite.
+      loading = true; cbFav.SelectedItem = f.Name; loading = false;
     }
 
     void DelFav(bool all)
