@@ -111,6 +111,8 @@ namespace BraroRen
         chkCollate.Checked = S.Collate; chkReverse.Checked = S.Reverse;
         chkScaleLw.Checked = S.ScaleLw; chkModelTop.Checked = S.ModelOnTop;
         list.Items2.Clear();
+        for (int i = 0; i < state.LastList.Count; i++)
+          list.Items2.Add(new DwgItem { Path = state.LastList[i], Col2 = i < state.LastStyles.Count ? state.LastStyles[i] : "" });
         RefreshFavs();
         expanded = state.Expanded;
       }
