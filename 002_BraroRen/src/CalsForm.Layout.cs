@@ -18,7 +18,7 @@ namespace BraroRen
                 using (Transaction tr = s.Db.TransactionManager.StartTransaction())
                     names = s.Spaces(tr).Where(x => !x.IsModel).Select(x => x.Name).ToList();
             using (Form f = new Form { Text = "PELVOVAN PLOT - 배치 이름", Font = Ui.F, FormBorderStyle = FormBorderStyle.FixedDialog,
-                MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false, StartPosition = FormStartPosition.CenterParent })
+                MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false, StartPosition = FormStartPosition.CenterScreen })
             {
                 Ui.Lbl(f, "찾아볼 배치(Layout) 이름 :", 12, 12, 0, 17, false);
                 ComboBox cb = Ui.Cmb(f, 12, 36, 276, names.ToArray(), 0, false);
