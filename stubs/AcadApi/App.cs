@@ -37,8 +37,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
     public static class Application
     {
         public static DocumentCollection DocumentManager { get { return Core.Application.DocumentManager; } }
-        public static object GetSystemVariable(string name) { return Core.Application.GetSystemVariable(name); }
-        public static void SetSystemVariable(string name, object value) { Core.Application.SetSystemVariable(name, value); }
         public static DialogResult ShowModalDialog(Form formToShow) { return formToShow.ShowDialog(); }
     }
 
@@ -83,7 +81,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             MdiActiveDocument = d;
             return d;
         }
-        public Document Open(string fileName) { return Open(fileName, false); }
         /// <summary>A new document for a database that has no file yet (the host's first drawing).</summary>
         internal Document Add(Database db, string name)
         {
@@ -119,7 +116,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static string SupportDir { get { return Dir("Support"); } }
         public static string SpoolDir { get { return Dir("Plots"); } }
         public static readonly Dictionary<string, object> SysVars = new Dictionary<string, object>
-        { { "BACKGROUNDPLOT", (short)2 }, { "FILEDIA", (short)1 }, { "CMDECHO", (short)1 } };
+        { { "BACKGROUNDPLOT", (short)2 } };
         public static readonly Queue<string> Queue = new Queue<string>();
     }
 }
@@ -142,15 +139,13 @@ namespace Autodesk.AutoCAD.EditorInput
     }
     public class PromptEntityResult : PromptResult
     {
-        internal PromptEntityResult(PromptStatus s, ObjectId id, Point3d p) : base(s) { ObjectId = id; PickedPoint = p; }
+        internal PromptEntityResult(PromptStatus s, ObjectId id) : base(s) { ObjectId = id; }
         public ObjectId ObjectId { get; private set; }
-        public Point3d PickedPoint { get; private set; }
     }
     public class SelectionSet
     {
         readonly ObjectId[] ids;
         internal SelectionSet(ObjectId[] i) { ids = i; }
-        public int Count { get { return ids.Length; } }
         public ObjectId[] GetObjectIds() { return ids.ToArray(); }
     }
     public class PromptSelectionResult : PromptResult
@@ -168,13 +163,11 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         public PromptPointOptions(string message) : base(message) { }
         public bool AllowNone { get; set; }
-        public Point3d BasePoint { get; set; }
-        public bool UseBasePoint { get; set; }
         public bool UseDashedLine { get; set; }
     }
     public class PromptCornerOptions : PromptPointOptions
     {
-        public PromptCornerOptions(string message, Point3d basePoint) : base(message) { BasePoint = basePoint; UseBasePoint = true; }
+        public PromptCornerOptions(string message, Point3d basePoint) : base(message) { }
     }
     public class PromptEntityOptions : PromptOptions
     {
@@ -206,15 +199,13 @@ namespace Autodesk.AutoCAD.EditorInput
             at = f.Location;
             f.Location = new System.Drawing.Point(-30000, -30000);
         }
-        public void End() { if (form != null && !form.IsDisposed) form.Location = at; }
-        public void Dispose() { End(); }
+        public void Dispose() { if (form != null && !form.IsDisposed) form.Location = at; }
     }
 
     public sealed class Editor
     {
         readonly Document doc;
         internal Editor(Document d) { doc = d; CurrentUserCoordinateSystem = Matrix3d.Identity; }
-        public Document Document { get { return doc; } }
         public Matrix3d CurrentUserCoordinateSystem { get; set; }
 
         public void WriteMessage(string message, params object[] parameter)
@@ -285,34 +276,26 @@ namespace Autodesk.AutoCAD.EditorInput
             while (true)
             {
                 string l = Ask(options.Message);
-                if (Esc(l)) { Console.WriteLine("*Cancel*"); return new PromptEntityResult(PromptStatus.Cancel, ObjectId.Null, Point3d.Origin); }
-                if (l.Length == 0) return new PromptEntityResult(options.AllowNone ? PromptStatus.None : PromptStatus.Error, ObjectId.Null, Point3d.Origin);
+                if (Esc(l)) { Console.WriteLine("*Cancel*"); return new PromptEntityResult(PromptStatus.Cancel, ObjectId.Null); }
+                if (l.Length == 0) return new PromptEntityResult(options.AllowNone ? PromptStatus.None : PromptStatus.Error, ObjectId.Null);
                 DBObject o = Lookup(l.Split(' ')[0]);
                 if (o == null) { Console.Write("\n*Invalid selection*"); continue; }
                 if (options.allowed.Count > 0 && !options.allowed.Any(a => a.Item2 ? o.GetType() == a.Item1 : a.Item1.IsInstanceOfType(o)))
                 { Console.Write(options.reject); continue; }
-                Point3d p = Point3d.Origin;
-                try { var e = ((Entity)o).GeometricExtents; p = new Point3d((e.MinPoint.X + e.MaxPoint.X) / 2, (e.MinPoint.Y + e.MaxPoint.Y) / 2, 0); } catch { }
-                return new PromptEntityResult(PromptStatus.OK, o.ObjectId, p);
+                return new PromptEntityResult(PromptStatus.OK, o.ObjectId);
             }
         }
 
         static bool Passes(DBObject o, SelectionFilter f)
         {
             if (f == null) return true;
+            // Object types by DXF name, comma-separated.
             foreach (TypedValue v in f.values)
-            {
-                string want = Convert.ToString(v.Value);
-                Func<string, bool> match = s => want.Split(',').Any(w => w.Trim() == "*" || string.Equals(w.Trim(), s, StringComparison.OrdinalIgnoreCase));
-                if (v.TypeCode == (int)DxfCode.Start && !match(o.ObjectId.ObjectClass.DxfName)) return false;
-                if (v.TypeCode == (int)DxfCode.LayerName && !match(((Entity)o).Layer)) return false;
-                if (v.TypeCode == (int)DxfCode.BlockName && !(o is BlockReference && match(((BlockReference)o).Name))) return false;
-            }
+                if (v.TypeCode == (int)DxfCode.Start && !Convert.ToString(v.Value).Split(',').Any(w => string.Equals(w.Trim(), o.ObjectId.ObjectClass.DxfName, StringComparison.OrdinalIgnoreCase)))
+                    return false;
             return true;
         }
 
-        public PromptSelectionResult GetSelection() { return GetSelection(new PromptSelectionOptions(), null); }
-        public PromptSelectionResult GetSelection(SelectionFilter filter) { return GetSelection(new PromptSelectionOptions(), filter); }
         public PromptSelectionResult GetSelection(PromptSelectionOptions options, SelectionFilter filter)
         {
             string l = Ask(options.MessageForAdding ?? "\nSelect objects: ");

@@ -14,10 +14,10 @@ using Exception = Autodesk.AutoCAD.Runtime.Exception;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
-    public enum FileOpenMode { OpenForReadAndReadShare = 1, OpenForReadAndWriteNoShare = 2, OpenForReadAndAllShare = 3, OpenTryForReadShare = 4 }
-    public enum DwgVersion { Current = 0, AC1024 = 29, AC1027 = 31, AC1032 = 33, Newest = 33 }
-    public enum DxfCode { Start = 0, Text = 1, BlockName = 2, LayerName = 8 }
+    public enum OpenMode { ForRead = 0, ForWrite = 1 }
+    public enum FileOpenMode { OpenForReadAndWriteNoShare = 2, OpenForReadAndAllShare = 3 }
+    public enum DwgVersion { Current = 0, Newest = 33 }
+    public enum DxfCode { Start = 0 }
 
     public struct Handle
     {
@@ -34,7 +34,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public static ObjectId Null { get { return new ObjectId(null); } }
         public bool IsNull { get { return Obj == null; } }
         public bool IsErased { get { return Obj != null && Obj.erased; } }
-        public bool IsValid { get { return Obj != null && Obj.db != null; } }
         public Handle Handle { get { return Obj == null ? new Handle(0) : Obj.Handle; } }
         public Database Database { get { return Obj == null ? null : Obj.db; } }
         public RXClass ObjectClass { get { return Obj == null ? null : RXObject.GetClass(Obj.GetType()); } }
@@ -62,12 +61,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId ObjectId { get { return db == null ? ObjectId.Null : new ObjectId(this); } }
         public Handle Handle { get { return new Handle(handle); } }
         public Database Database { get { return db; } }
-        public ObjectId OwnerId { get { return owner; } }
         public bool IsErased { get { return erased; } }
-        public void Erase() { Erase(true); }
-        public void Erase(bool erasing) { MarkWrite(); erased = erasing; }
+        public void Erase() { MarkWrite(); erased = true; }
         public void UpgradeOpen() { MarkWrite(); }
-        public void DowngradeOpen() { }
         internal void MarkWrite() { if (db != null) db.TransactionManager.Touch(this); }
 
         internal virtual void WriteRec(Rec r) { r.Set("owner", owner); if (erased) r.Set("erased", true); }
@@ -77,8 +73,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class DBObjectCollection : IEnumerable
     {
         readonly List<DBObject> items = new List<DBObject>();
-        public int Count { get { return items.Count; } }
-        public DBObject this[int i] { get { return items[i]; } }
         public void Add(DBObject o) { items.Add(o); }
         public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
     }
@@ -86,12 +80,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class ObjectIdCollection : IEnumerable
     {
         readonly List<ObjectId> items = new List<ObjectId>();
-        public ObjectIdCollection() { }
-        public ObjectIdCollection(ObjectId[] ids) { items.AddRange(ids); }
         public int Count { get { return items.Count; } }
-        public ObjectId this[int i] { get { return items[i]; } }
         public int Add(ObjectId id) { items.Add(id); return items.Count - 1; }
-        public bool Contains(ObjectId id) { return items.Contains(id); }
         public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
     }
 
@@ -103,11 +93,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         bool done;
         internal Transaction(TransactionManager m) { tm = m; }
 
-        public DBObject GetObject(ObjectId id, OpenMode mode) { return GetObject(id, mode, false); }
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased)
+        public DBObject GetObject(ObjectId id, OpenMode mode)
         {
             if (id.IsNull) throw new Exception(ErrorStatus.InvalidInput, "eNullObjectId");
-            if (id.Obj.erased && !openErased) throw new Exception(ErrorStatus.WasErased, "eWasErased");
+            if (id.Obj.erased) throw new Exception(ErrorStatus.WasErased, "eWasErased");
             if (mode == OpenMode.ForWrite) Touch(id.Obj);
             return id.Obj;
         }
@@ -120,8 +109,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         public void AddNewlyCreatedDBObject(DBObject obj, bool add) { if (add && !Added.Contains(obj)) Added.Add(obj); }
         public void Commit() { if (!done) { done = true; tm.End(this, true); } }
-        public void Abort() { if (!done) { done = true; tm.End(this, false); } }
-        public void Dispose() { Abort(); }
+        /// <summary>Not committed: puts back what the transaction changed.</summary>
+        public void Dispose() { if (!done) { done = true; tm.End(this, false); } }
     }
 
     public class TransactionManager
@@ -129,8 +118,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         readonly Database db;
         readonly List<Transaction> open = new List<Transaction>();
         internal TransactionManager(Database d) { db = d; }
-        public Transaction TopTransaction { get { return open.Count == 0 ? null : open[open.Count - 1]; } }
-        public int NumberOfActiveTransactions { get { return open.Count; } }
+        internal Transaction TopTransaction { get { return open.Count == 0 ? null : open[open.Count - 1]; } }
         public Transaction StartTransaction() { var t = new Transaction(this); open.Add(t); return t; }
         internal void Touch(DBObject o) { if (TopTransaction != null) TopTransaction.Touch(o); }
         internal void Added(DBObject o) { if (TopTransaction != null) TopTransaction.AddNewlyCreatedDBObject(o, true); }
@@ -192,7 +180,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public static class SymbolUtilityServices
     {
         public static ObjectId GetBlockModelSpaceId(Database db) { return db.blocks.Find(BlockTableRecord.ModelSpace); }
-        public static ObjectId GetBlockPaperSpaceId(Database db) { return db.blocks.Find(BlockTableRecord.PaperSpace); }
+        internal static ObjectId GetBlockPaperSpaceId(Database db) { return db.blocks.Find(BlockTableRecord.PaperSpace); }
     }
 
     public class Database : IDisposable
@@ -245,14 +233,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId DimStyleTableId { get { return dimStyles.ObjectId; } }
         public ObjectId ViewTableId { get { return views.ObjectId; } }
         public ObjectId LayoutDictionaryId { get { return layouts.ObjectId; } }
-        public ObjectId Clayer { get; set; }
+        internal ObjectId Clayer { get; set; }
         public ObjectId Textstyle { get; set; }
         public bool TileMode { get; set; }
         public Point2d Limmin { get; set; }
         public Point2d Limmax { get; set; }
         public Point3d Extmin { get { return extmin; } }
         public Point3d Extmax { get { return extmax; } }
-        public string Filename { get; private set; }
+        internal string Filename { get; private set; }
         public DwgVersion OriginalFileVersion { get; private set; }
 
         internal string Ctab
@@ -327,12 +315,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             id = ById(h.Value);
             return !id.IsNull;
         }
-        public ObjectId GetObjectId(bool createIfNotFound, Handle objHandle, int identifier)
-        {
-            ObjectId id = ById(objHandle.Value);
-            if (id.IsNull) throw new Exception(ErrorStatus.KeyNotFound, "eUnknownHandle");
-            return id;
-        }
 
         // ---- header ----
         internal void WriteHeader(Rec r)
@@ -361,8 +343,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             DwgFile.Read(this, fileName);
             Filename = Path.GetFullPath(fileName);
         }
-        public void ReadDwgFile(string fileName, FileShare fileSharing, bool allowCPConversion, string password)
-        { ReadDwgFile(fileName, FileOpenMode.OpenForReadAndAllShare, allowCPConversion, password); }
         public void DxfIn(string fileName, string logFilename) { ReadDwgFile(fileName, FileOpenMode.OpenForReadAndAllShare, true, ""); }
         public void CloseInput(bool closeFile) { }
         public void SaveAs(string fileName, DwgVersion version)

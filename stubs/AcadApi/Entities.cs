@@ -22,8 +22,6 @@ namespace Autodesk.AutoCAD.Colors
         public byte Red { get; private set; }
         public byte Green { get; private set; }
         public byte Blue { get; private set; }
-        public bool IsByLayer { get { return ColorMethod == ColorMethod.ByLayer; } }
-        public bool IsByBlock { get { return ColorMethod == ColorMethod.ByBlock; } }
         public bool IsByAci { get { return ColorMethod == ColorMethod.ByAci; } }
         public bool IsByColor { get { return ColorMethod == ColorMethod.ByColor; } }
 
@@ -51,7 +49,6 @@ namespace Autodesk.AutoCAD.Colors
                 default: int g = 40 + (i * 7) % 200; return System.Drawing.Color.FromArgb(g, g, g);
             }
         }
-        public System.Drawing.Color ColorValue { get { return System.Drawing.Color.FromArgb(Red, Green, Blue); } }
 
         internal string ToRec()
         {
@@ -66,7 +63,6 @@ namespace Autodesk.AutoCAD.Colors
             }
             return FromColorIndex(ColorMethod.ByAci, short.Parse(s));
         }
-        public override string ToString() { return IsByLayer ? "BYLAYER" : IsByBlock ? "BYBLOCK" : IsByColor ? Red + "," + Green + "," + Blue : ColorIndex.ToString(); }
     }
 }
 
@@ -106,7 +102,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public struct Extents2d
     {
         public Extents2d(double minX, double minY, double maxX, double maxY) : this() { MinPoint = new Point2d(minX, minY); MaxPoint = new Point2d(maxX, maxY); }
-        public Extents2d(Point2d min, Point2d max) : this() { MinPoint = min; MaxPoint = max; }
         public Point2d MinPoint { get; private set; }
         public Point2d MaxPoint { get; private set; }
     }
@@ -115,13 +110,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         protected Entity() { Layer = "0"; Color = Color.FromColorIndex(ColorMethod.ByLayer, 256); }
         public string Layer { get; set; }
-        public ObjectId LayerId { get { return db == null ? ObjectId.Null : db.layers.Find(Layer); } }
         public Color Color { get; set; }
-        public short ColorIndex { get { return Color.ColorIndex; } set { Color = Color.FromColorIndex(ColorMethod.ByAci, value); } }
         public virtual Extents3d GeometricExtents { get { throw new Exception(ErrorStatus.InvalidInput, "eInvalidExtents"); } }
-        public virtual void TransformBy(Matrix3d transform) { }
+        internal virtual void TransformBy(Matrix3d transform) { }
 
-        public void SetDatabaseDefaults() { SetDatabaseDefaults(HostApplicationServices.WorkingDatabase); }
         public void SetDatabaseDefaults(Database db)
         {
             if (db == null) return;
@@ -159,7 +151,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d StartPoint { get; set; }
         public Point3d EndPoint { get; set; }
         public override Extents3d GeometricExtents { get { return Extents3d.Of(new[] { StartPoint, EndPoint }); } }
-        public override void TransformBy(Matrix3d m) { MarkWrite(); StartPoint = StartPoint.TransformBy(m); EndPoint = EndPoint.TransformBy(m); }
+        internal override void TransformBy(Matrix3d m) { MarkWrite(); StartPoint = StartPoint.TransformBy(m); EndPoint = EndPoint.TransformBy(m); }
         internal override void WriteRec(Rec r) { base.WriteRec(r); r.Set("p1", StartPoint); r.Set("p2", EndPoint); }
         internal override void ReadRec(Rec r) { base.ReadRec(r); StartPoint = r.P3("p1"); EndPoint = r.P3("p2"); }
     }
@@ -167,15 +159,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class Circle : Entity
     {
         internal const string Dxf = "CIRCLE";
-        public Circle() { }
-        public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Radius = radius; }
         public Point3d Center { get; set; }
         public double Radius { get; set; }
         public override Extents3d GeometricExtents
         {
             get { var d = new Vector3d(Radius, Radius, 0); return new Extents3d(Center + (-1 * d), Center + d); }
         }
-        public override void TransformBy(Matrix3d m)
+        internal override void TransformBy(Matrix3d m)
         {
             MarkWrite();
             Radius *= Vector3d.XAxis.TransformBy(m).Length;
@@ -190,15 +180,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal const string Dxf = "LWPOLYLINE";
         readonly List<double[]> v = new List<double[]>();
         public bool Closed { get; set; }
-        public double Elevation { get; set; }
+        internal double Elevation { get; set; }
         public int NumberOfVertices { get { return v.Count; } }
-        public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth)
-        { v.Insert(index, new[] { pt.X, pt.Y, bulge }); }
         public Point2d GetPoint2dAt(int index) { return new Point2d(v[index][0], v[index][1]); }
         public double GetBulgeAt(int index) { return v[index][2]; }
         public Point3d GetPoint3dAt(int index) { return new Point3d(v[index][0], v[index][1], Elevation); }
         public override Extents3d GeometricExtents { get { return Extents3d.Of(Enumerable.Range(0, v.Count).Select(GetPoint3dAt)); } }
-        public override void TransformBy(Matrix3d m)
+        internal override void TransformBy(Matrix3d m)
         {
             MarkWrite();
             for (int i = 0; i < v.Count; i++) { Point3d p = GetPoint3dAt(i).TransformBy(m); v[i][0] = p.X; v[i][1] = p.Y; }
@@ -231,7 +219,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         string code;
         public Field() { }
         public Field(string value) { code = value; }
-        public string GetFieldCode() { return code; }
+        internal string GetFieldCode() { return code; }
         public void Evaluate() { }
         /// <summary>%&lt;\AcVar Filename \f "%fnN"&gt;%: 2 name, 6 name with extension, 3 path and name, 7 full path.</summary>
         internal string Value(Database d)
@@ -297,7 +285,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Vector3d off = e.MinPoint - AlignmentPoint;
             Position = AlignmentPoint + off.TransformBy(Matrix3d.Rotation(Rotation, Vector3d.ZAxis, Point3d.Origin));
         }
-        public override void TransformBy(Matrix3d m)
+        internal override void TransformBy(Matrix3d m)
         {
             MarkWrite();
             Vector3d x = new Vector3d(Math.Cos(Rotation), Math.Sin(Rotation), 0).TransformBy(m);
@@ -327,10 +315,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class AttributeDefinition : DBText
     {
         internal new const string Dxf = "ATTDEF";
-        public string Tag { get; set; }
-        public string Prompt { get; set; }
-        public bool Invisible { get; set; }
-        public bool Constant { get; set; }
+        internal string Tag { get; set; }
+        internal string Prompt { get; set; }
+        internal bool Invisible { get; set; }
+        internal bool Constant { get; set; }
         internal override void WriteRec(Rec r) { base.WriteRec(r); r.Set("tag", Tag); r.Set("prompt", Prompt); r.Set("invisible", Invisible); r.Set("constant", Constant); }
         internal override void ReadRec(Rec r) { base.ReadRec(r); Tag = r.Str("tag"); Prompt = r.Str("prompt"); Invisible = r.Bool("invisible"); Constant = r.Bool("constant"); }
     }
@@ -339,17 +327,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         internal new const string Dxf = "ATTRIB";
         public string Tag { get; set; }
-        public bool Invisible { get; set; }
-        public void SetAttributeFromBlock(AttributeDefinition attDef, Matrix3d blockTransform)
-        {
-            var r = new Rec();
-            attDef.WriteRec(r);
-            r.Resolve = h => attDef.db == null ? ObjectId.Null : attDef.db.ById(h);
-            ObjectId o = owner;
-            ReadRec(r);
-            owner = o;
-            TransformBy(blockTransform);
-        }
+        internal bool Invisible { get; set; }
         internal override void WriteRec(Rec r) { base.WriteRec(r); r.Set("tag", Tag); r.Set("invisible", Invisible); }
         internal override void ReadRec(Rec r) { base.ReadRec(r); Tag = r.Str("tag"); Invisible = r.Bool("invisible"); }
     }
@@ -358,11 +336,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         internal const string Dxf = "MTEXT";
         public MText() { TextHeight = 2.5; Contents = ""; }
-        public Point3d Location { get; set; }
+        internal Point3d Location { get; set; }
         public string Contents { get; set; }
-        public double TextHeight { get; set; }
-        public double Width { get; set; }
-        public double Rotation { get; set; }
+        internal double TextHeight { get; set; }
+        internal double Width { get; set; }
+        internal double Rotation { get; set; }
         public ObjectId TextStyleId { get; set; }
         /// <summary>Top-left attachment: lines run down from the location.</summary>
         public override Extents3d GeometricExtents
@@ -376,7 +354,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 return new Extents3d(new Point3d(0, -h, 0), new Point3d(Math.Max(w, TextHeight * 0.01), 0, 0)).Through(m);
             }
         }
-        public override void TransformBy(Matrix3d m)
+        internal override void TransformBy(Matrix3d m)
         {
             MarkWrite();
             Vector3d x = new Vector3d(Math.Cos(Rotation), Math.Sin(Rotation), 0).TransformBy(m);
@@ -399,14 +377,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         readonly BlockReference br;
         internal AttributeCollection(BlockReference b) { br = b; }
         public int Count { get { return br.attribs.Count(i => !i.IsErased); } }
-        public ObjectId AppendAttribute(AttributeReference attributeToAdd)
-        {
-            br.MarkWrite();
-            br.Database.Add(attributeToAdd);
-            attributeToAdd.owner = br.ObjectId;
-            br.attribs.Add(attributeToAdd.ObjectId);
-            return attributeToAdd.ObjectId;
-        }
         public IEnumerator GetEnumerator() { return br.attribs.Where(i => !i.IsErased).ToList().GetEnumerator(); }
     }
 
@@ -418,7 +388,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public BlockReference() { ScaleFactors = new Scale3d(1); }
         public BlockReference(Point3d position, ObjectId blockTableRecord) : this() { Position = position; blockId = blockTableRecord; }
         public Point3d Position { get; set; }
-        public double Rotation { get; set; }
+        internal double Rotation { get; set; }
         public Scale3d ScaleFactors { get; set; }
         public ObjectId BlockTableRecord { get { return blockId; } set { MarkWrite(); blockId = value; } }
         public string Name { get { var b = blockId.Obj as BlockTableRecord; return b == null ? "" : b.Name; } }
@@ -464,7 +434,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
-        public override void TransformBy(Matrix3d m)
+        internal override void TransformBy(Matrix3d m)
         {
             MarkWrite();
             Vector3d x = Vector3d.XAxis.TransformBy(m), y = Vector3d.YAxis.TransformBy(m);
@@ -509,8 +479,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Width { get; set; }
         public double Height { get; set; }
         public int Number { get; internal set; }
-        public Point2d ViewCenter { get; set; }
-        public double ViewHeight { get; set; }
+        internal Point2d ViewCenter { get; set; }
+        internal double ViewHeight { get; set; }
         public override Extents3d GeometricExtents
         {
             get { var d = new Vector3d(Width / 2, Height / 2, 0); return new Extents3d(CenterPoint + (-1 * d), CenterPoint + d); }

@@ -26,10 +26,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d TransformBy(Matrix3d m) { return m.Apply(X, Y, Z, 0).ToVector(); }
         public static Vector3d operator *(double s, Vector3d v) { return new Vector3d(v.X * s, v.Y * s, v.Z * s); }
         public static Vector3d operator +(Vector3d a, Vector3d b) { return new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z); }
-        public static bool operator ==(Vector3d a, Vector3d b) { return a.X == b.X && a.Y == b.Y && a.Z == b.Z; }
-        public static bool operator !=(Vector3d a, Vector3d b) { return !(a == b); }
-        public override bool Equals(object o) { return o is Vector3d && (Vector3d)o == this; }
-        public override int GetHashCode() { return X.GetHashCode() ^ Y.GetHashCode() ^ Z.GetHashCode(); }
     }
 
     public struct Point3d
@@ -58,7 +54,7 @@ namespace Autodesk.AutoCAD.Geometry
     public struct CoordinateSystem3d
     {
         public Point3d Origin;
-        public Vector3d Xaxis, Yaxis, Zaxis;
+        public Vector3d Xaxis, Yaxis;
     }
 
     /// <summary>Row-major 4x4 affine matrix; points are column vectors.</summary>
@@ -67,7 +63,6 @@ namespace Autodesk.AutoCAD.Geometry
         readonly double[] m;
         Matrix3d(double[] v) { m = v; }
         double[] V { get { return m ?? new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 }; } }
-        public double this[int r, int c] { get { return V[r * 4 + c]; } }
 
         public static Matrix3d Identity { get { return new Matrix3d(null); } }
         public static Matrix3d Displacement(Vector3d v)
@@ -109,7 +104,7 @@ namespace Autodesk.AutoCAD.Geometry
             {
                 double[] v = V;
                 return new CoordinateSystem3d { Origin = new Point3d(v[3], v[7], v[11]),
-                    Xaxis = new Vector3d(v[0], v[4], v[8]), Yaxis = new Vector3d(v[1], v[5], v[9]), Zaxis = new Vector3d(v[2], v[6], v[10]) };
+                    Xaxis = new Vector3d(v[0], v[4], v[8]), Yaxis = new Vector3d(v[1], v[5], v[9]) };
             }
         }
 

@@ -33,18 +33,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public PlotSettings(bool modelType) { ModelType = modelType; PlotConfigurationName = "None"; CanonicalMediaName = ""; PlotType = PlotType.Extents; PlotCentered = true; }
         public bool ModelType { get; private set; }
-        public string PlotConfigurationName { get; internal set; }
-        public string CanonicalMediaName { get; internal set; }
-        public PlotPaperUnit PlotPaperUnits { get; internal set; }
+        internal string PlotConfigurationName { get; set; }
+        internal string CanonicalMediaName { get; set; }
+        internal PlotPaperUnit PlotPaperUnits { get; set; }
         public PlotRotation PlotRotation { get; internal set; }
-        public PlotType PlotType { get; internal set; }
-        public Extents2d PlotWindowArea { get; internal set; }
-        public string PlotViewName { get; internal set; }
-        public bool UseStandardScale { get; internal set; }
-        public StdScaleType StdScaleType { get; internal set; }
-        public CustomScale CustomPrintScale { get; internal set; }
-        public bool PlotCentered { get; internal set; }
-        public Point2d PlotOrigin { get; internal set; }
+        internal PlotType PlotType { get; set; }
+        internal Extents2d PlotWindowArea { get; set; }
+        internal string PlotViewName { get; set; }
+        internal bool UseStandardScale { get; set; }
+        internal StdScaleType StdScaleType { get; set; }
+        internal CustomScale CustomPrintScale { get; set; }
+        internal bool PlotCentered { get; set; }
+        internal Point2d PlotOrigin { get; set; }
         public string CurrentStyleSheet { get; internal set; }
         public bool PlotPlotStyles { get; set; }
         public bool PrintLineweights { get; set; }
@@ -170,7 +170,7 @@ namespace Autodesk.AutoCAD.PlottingServices
     {
         public ObjectId Layout { get; set; }
         public PlotSettings OverrideSettings { get; set; }
-        public PlotSettings ValidatedSettings { get; internal set; }
+        internal PlotSettings ValidatedSettings { get; set; }
     }
 
     public class PlotInfoValidator

@@ -18,13 +18,12 @@ namespace Autodesk.AutoCAD.Runtime
         void Terminate();
     }
 
-    public enum ErrorStatus { OK = 0, InvalidInput, KeyNotFound, DuplicateKey, WasErased, NotOpenForWrite, FileNotFound, NotApplicable, InvalidPlotInfo, DwgNeedsRecovery, FilerError }
+    public enum ErrorStatus { OK = 0, InvalidInput, KeyNotFound, DuplicateKey, WasErased, FileNotFound, NotApplicable, InvalidPlotInfo, DwgNeedsRecovery, FilerError }
 
     public class Exception : System.Exception
     {
-        public Exception(ErrorStatus es) : base(es.ToString()) { ErrorStatus = es; }
-        public Exception(ErrorStatus es, string message) : base(message) { ErrorStatus = es; }
-        public ErrorStatus ErrorStatus { get; private set; }
+        public Exception(ErrorStatus es) : base(es.ToString()) { }
+        public Exception(ErrorStatus es, string message) : base(message) { }
     }
 
     /// <summary>Class information of a database object, with the DXF name AutoCAD gives it.</summary>
@@ -42,7 +41,6 @@ namespace Autodesk.AutoCAD.Runtime
                 return c;
             }
         }
-        public string Name { get { return "AcDb" + type.Name; } }
         public string DxfName
         {
             get

@@ -52,14 +52,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class LayerTableRecord : SymbolTableRecord
     {
         public LayerTableRecord() { Color = Color.FromColorIndex(ColorMethod.ByAci, 7); }
-        public Color Color { get; set; }
+        internal Color Color { get; set; }
         internal override void WriteRec(Rec r) { base.WriteRec(r); r.Set("color", Color.ToRec()); }
         internal override void ReadRec(Rec r) { base.ReadRec(r); Color = Color.FromRec(r.Str("color", "7")); }
     }
 
     public class TextStyleTableRecord : SymbolTableRecord
     {
-        public string FileName { get; set; }
+        internal string FileName { get; set; }
         internal override void WriteRec(Rec r) { base.WriteRec(r); r.Set("font", FileName); }
         internal override void ReadRec(Rec r) { base.ReadRec(r); FileName = r.Str("font", "txt"); }
     }
@@ -104,13 +104,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal ObjectId layout;
         Database xdb;
 
-        public Point3d Origin { get; set; }
+        internal Point3d Origin { get; set; }
         public string PathName { get; set; }
         public bool IsLayout { get { return !layout.IsNull; } }
-        public ObjectId LayoutId { get { return layout; } }
         public bool IsAnonymous { get { return (Name ?? "").StartsWith("*"); } }
         public bool IsFromExternalReference { get { return !string.IsNullOrEmpty(PathName); } }
-        public bool HasAttributeDefinitions { get { return ids.Any(i => !i.IsErased && i.Obj is AttributeDefinition); } }
 
         public ObjectId AppendEntity(Entity entity)
         {
@@ -150,7 +148,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public struct DBDictionaryEntry
     {
         public DBDictionaryEntry(string key, ObjectId value) { Key = key; Value = value; }
-        public string Key { get; private set; }
+        internal string Key { get; private set; }
         public ObjectId Value { get; private set; }
     }
 
@@ -160,14 +158,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal readonly List<ObjectId> ids = new List<ObjectId>();
         internal IEnumerable<ObjectId> Ids { get { return ids.Where(i => !i.IsErased); } }
         static string KeyOf(ObjectId id) { return ((Layout)id.Obj).LayoutName; }
-        public int Count { get { return Ids.Count(); } }
-        public bool Contains(string key) { return Ids.Any(i => string.Equals(KeyOf(i), key, StringComparison.OrdinalIgnoreCase)); }
-        public ObjectId GetAt(string key)
-        {
-            foreach (ObjectId i in Ids) if (string.Equals(KeyOf(i), key, StringComparison.OrdinalIgnoreCase)) return i;
-            throw new Exception(ErrorStatus.KeyNotFound, "eKeyNotFound: " + key);
-        }
-        public ObjectId SetAt(string searchKey, DBObject newValue)
+        internal ObjectId SetAt(string searchKey, DBObject newValue)
         {
             MarkWrite();
             db.Add(newValue);
@@ -220,11 +211,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 if (l == null) throw new Exception(ErrorStatus.KeyNotFound, "eKeyNotFound: " + value);
                 Db.Ctab = l.LayoutName;
             }
-        }
-        public ObjectId GetLayoutId(string name)
-        {
-            Layout l = Db.LayoutNamed(name);
-            return l == null ? ObjectId.Null : l.ObjectId;
         }
     }
 }

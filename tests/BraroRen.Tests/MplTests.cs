@@ -53,7 +53,8 @@ namespace BraroRen.Tests
         {
             string dwg = Host.Sample();
             var doc = Host.Open(dwg);
-            ObjectId red = doc.Database.GetObjectId(false, new Handle(0x56), 0);
+            ObjectId red;
+            doc.Database.TryGetObjectId(new Handle(0x56), out red);
             var seen = new List<bool>();
             var job = Job(dwg, new MplSettings());
             job.PageStart = (k, n) => seen.Add(ColorOf(red).IsByColor && ColorOf(red).Red == 0);
