@@ -42,7 +42,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void Set(string key, Point3d p) { Set(key, D(p.X) + "," + D(p.Y) + "," + D(p.Z)); }
         public void Set(string key, Point2d p) { Set(key, D(p.X) + "," + D(p.Y)); }
         public void Set(string key, ObjectId id) { if (!id.IsNull) Set(key, id.Handle.ToString()); }
-        public void Set(string key, IEnumerable<ObjectId> ids) { Set(key, string.Join(",", ids.Select(i => i.Handle.ToString()))); }
         static string D(double v) { return v.ToString("R", IC); }
 
         public string Str(string key, string def = "") { return this[key] ?? def; }
@@ -65,15 +64,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             string s = this[key];
             return string.IsNullOrEmpty(s) ? ObjectId.Null : Resolve(long.Parse(s, NumberStyles.HexNumber));
         }
-        public List<ObjectId> Ids(string key)
-        {
-            string s = this[key];
-            var l = new List<ObjectId>();
-            if (string.IsNullOrEmpty(s)) return l;
-            foreach (string h in s.Split(',')) { ObjectId id = Resolve(long.Parse(h, NumberStyles.HexNumber)); if (!id.IsNull) l.Add(id); }
-            return l;
-        }
-
         public string ToLine()
         {
             var sb = new StringBuilder(Type);
