@@ -97,8 +97,8 @@ namespace BraroRen
         // 출력 치수(가로×세로) mm
         private static readonly double[][] SizeMm =
         {
-            new double[] { 1189, 841 }, new double[] { 841, 594 }, new double[] { 594, 420.5 },
-            new double[] { 420.5, 297 }, new double[] { 297, 210.25 }
+            new double[] { 1189, 841 }, new double[] { 841, 594 }, new double[] { 594, 420 },
+            new double[] { 420, 297 }, new double[] { 297, 210 }
         };
 
         /// <summary>

@@ -24,6 +24,7 @@ namespace BraroRen.Tests
                 Assert.True(DfsForm.BlockSize(tr, Ref(tr, db, 0x60), out w, out h));
                 Assert.Equal(420, w, 6);
                 Assert.Equal(297, h, 6);
+                Assert.Equal(1, DfsForm.Scale(w, h, 3, false), 6);
             }
         }
 
