@@ -294,7 +294,8 @@ namespace BraroRen
         private void AddTag()
         {
             if (pendingTag == null) return;
-            if (!added) added = true;
+            // The first add starts afresh: the list so far is only the click's one-tag preview.
+            if (!added) { added = true; Tags.Clear(); }
             // The same tag can be appended more than once and then appears repeatedly in both
             // joined texts.
             Tags.Add(pendingTag);
