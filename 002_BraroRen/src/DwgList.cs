@@ -73,7 +73,7 @@ namespace BraroRen
 
         public IEnumerable<DwgItem> SelectedItems2
         {
-            get { return SelectedIndices.Cast<int>().Where(i => i < Items2.Count).Select(i => Items2[i]).ToList(); }
+            get { return SelectedItems.Cast<ListViewItem>().Select(li => (DwgItem)li.Tag).ToList(); }
         }
 
         public string CountText { get { return "도면 " + Items2.Count + "개"; } }
@@ -96,7 +96,7 @@ namespace BraroRen
             Items.Clear();
             foreach (DwgItem it in Items2)
             {
-                ListViewItem li = new ListViewItem(it.Name) { ToolTipText = it.Path };
+                ListViewItem li = new ListViewItem(it.Name) { ToolTipText = it.Path, Tag = it };
                 li.SubItems.Add(it.Col2 ?? "");
                 Items.Add(li);
                 li.Selected = sel.Contains(it);

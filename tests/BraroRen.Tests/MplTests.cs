@@ -151,6 +151,19 @@ namespace BraroRen.Tests
         static IEnumerable<Control> All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))); }
 
         [Fact]
+        public void TheDrawingListMovesTheSameDrawingsAgainAfterAMove()
+        {
+            var list = new DwgListView("플롯 스타일", ListMenuKind.Mpl);
+            list.CreateControl();
+            list.AddPaths(new[] { "/d/d1.dwg", "/d/d2.dwg", "/d/d10.dwg", "/d/mine.dwg" });
+            list.Items[2].Selected = true;
+            list.MoveSelected(1);
+            list.MoveSelected(1);
+            Assert.Equal(new[] { "d10.dwg", "d1.dwg", "d2.dwg", "mine.dwg" }, list.Items2.Select(i => i.Name));
+            Assert.Equal(new[] { "d10.dwg" }, list.SelectedItems2.Select(i => i.Name));
+        }
+
+        [Fact]
         public void ExtensionComesFromTheUserOrThePrinter()
         {
             Assert.Equal(".pdf", MplEngine.Extension(new MplSettings { UseExt = true, Ext = "pdf", Printer = "x.pc3" }));
