@@ -166,7 +166,7 @@ namespace BraroRen
                         frames.Add(WindowFrame(sp, w.X1, w.Y1, w.X2, w.Y2));
                     break;
                 case 5: // 자동 감지
-                    frames.AddRange(AutoRects.Find(tr, sp, S.AreaLayer, false));
+                    frames.AddRange(AutoRects.Find(tr, sp, null, false));
                     break;
                 case 6: // 도면 한계(LIMITS) — 모형 공간만
                     {

@@ -82,6 +82,8 @@ namespace BraroRen
       try
       {
         FillPrinters();
+        // The loaded setting's style wins over the one on screen, which FillStyles would keep.
+        cbStyle.SelectedIndex = -1;
         FillStyles();
         chkFit.Checked = S.FitToPaper; chkAuto.Checked = S.AutoFit;
         txtScale.Text = Util.Fmt(S.ScaleN);

@@ -87,7 +87,8 @@ namespace BraroRen.Tests
         public void AnalyzeOrdersByNumberNaturallyAndNamesFromTheRuleOrDrawingAndSequence()
         {
             string dwg = Host.Sample();
-            File.WriteAllText(dwg, File.ReadAllText(dwg).Replace("text=A-101", "text=A-10").Replace("text=A-102", "text=A-9").Replace("text=A-103", "text=A-100"));
+            File.WriteAllText(dwg, File.ReadAllText(dwg).Replace("text=A-101", "text=A-10").Replace("text=A-102", "text=A-9").Replace("text=A-103", "text=A-100")
+                + "LWPOLYLINE|h=90|owner=30|layer=GEOM|closed=1|pts=0,400;420,400;420,697;0,697\n");
             using (var sess = DwgSession.Open(dwg, false, true))
             {
                 var job = Job(dwg, new MplSettings { Order = 4 });
@@ -105,6 +106,10 @@ namespace BraroRen.Tests
                 pages = MplEngine.Analyze(sess, job, "");
                 Assert.Equal(new[] { "sample_03", "sample_02", "sample_01" }, pages.Select(p => p.Name));
                 Assert.Equal(1500, pages[0].Win.MinPoint.X);
+
+                // auto detect finds rectangles on every layer, whatever layer another area kind left
+                job = Job(dwg, new MplSettings { Area = 5, AreaLayer = "VPORT" });
+                Assert.Equal(400, MplEngine.Analyze(sess, job, "").Single().Win.MinPoint.Y);
             }
         }
 
