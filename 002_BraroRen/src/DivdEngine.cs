@@ -195,9 +195,9 @@ namespace BraroRen
 
                 // 도곽마다 파일로 저장
                 string outDir = OutDir(S, src.Path);
-                // Only names made in this run are tracked, case-insensitively. Repeats become
-                // "A(2)", "A(3)", since k is incremented before use.
-                HashSet<string> taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                // Only names made in this run, by this or an earlier drawing, are tracked,
+                // case-insensitively. Repeats become "A(2)", "A(3)", since k is incremented before use.
+                HashSet<string> taken = new HashSet<string>(job.Outputs, StringComparer.OrdinalIgnoreCase);
                 int made = 0;
                 foreach (Piece p in got)
                 {

@@ -51,6 +51,14 @@ namespace BraroRen.Tests
             job = Job(s, dup);
             DivdEngine.Run(job);
             Assert.Equal(new[] { "배치도(2).dwg", "배치도(3).dwg", "배치도.dwg" }, Names(job, Path.GetDirectoryName(dup)));
+
+            // A second drawing of the same run goes on numbering instead of overwriting the first one's files.
+            string dup2 = Path.Combine(Path.GetDirectoryName(dup), "dup2.dwg");
+            File.Copy(dup, dup2);
+            job = Job(s, dup);
+            job.Files.Add(new DwgItem { Path = dup2 });
+            DivdEngine.Run(job);
+            Assert.Equal(new[] { "배치도(2).dwg", "배치도(3).dwg", "배치도(4).dwg", "배치도(5).dwg", "배치도(6).dwg", "배치도.dwg" }, Names(job, Path.GetDirectoryName(dup)));
         }
 
         [Fact]
