@@ -335,8 +335,9 @@ namespace BraroRen
             // the run.
             Capture();
             if (string.IsNullOrEmpty(S.Frame.BlockName)) { Ui.Warn("먼저 [도곽 고르기] 로 기준 도곽을 지정해 주세요.", "PELVOVAN PLOT"); return; }
-            // The name-from-source option needs no phrase; the other two cannot run without one.
-            if (S.Basis != 0 && S.Phrase.Mode == "") { Ui.Warn("[이름 문구 지정] 으로 파일 이름에 쓸 문구를 정해 주세요.", "PELVOVAN PLOT"); return; }
+            // The name-from-source option needs no phrase; the other two cannot run without one of
+            // their own kind (text windows or an attribute block), as RefreshPhrase counts it.
+            if (S.Basis != 0 && S.Phrase.Mode != (S.Basis == 2 ? "AttrBlock" : "Text")) { Ui.Warn("[이름 문구 지정] 으로 파일 이름에 쓸 문구를 정해 주세요.", "PELVOVAN PLOT"); return; }
             if (S.SaveMode == 0 && string.IsNullOrWhiteSpace(S.Dir)) { Ui.Warn("저장할 폴더를 지정해 주세요.", "PELVOVAN PLOT"); return; }
 
             // 고른 도곽만 쪼개는 경우: 창을 숨기고 도곽을 고르게 한다.

@@ -76,6 +76,20 @@ namespace BraroRen.Tests
             }
         }
 
+        [Fact]
+        public void SavingWithTextWindowsPickedButTheAttributeBasisChosenStopsWithItsWarning()
+        {
+            string src = Host.Sample();
+            var st = new DivdState { S = Plain() };
+            st.S.Basis = 2; st.S.SaveMode = 1;
+            st.S.Phrase = Text(new Win { X1 = 220, Y1 = 30, X2 = 420, Y2 = 50 });
+            st.LastList.Add(src);
+            List<string> said;
+            using (var f = new DivdForm(st)) said = Host.Press(f, "Execute", false);
+            Assert.Contains("[이름 문구 지정]", said.Single());
+            Assert.Equal(new[] { src }, Directory.GetFiles(Path.GetDirectoryName(src)));
+        }
+
         static DivdSettings Plain()
         {
             return new DivdSettings { Frame = new FrameGeom { BlockName = "FRAME", Kind = "Block", X1 = 0, Y1 = 0, X2 = 420, Y2 = 297 } };

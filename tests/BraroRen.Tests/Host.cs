@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Text;
+using System.Windows.Forms;
 using Autodesk.AutoCAD.ApplicationServices;
 using Xunit;
 using AcAp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
@@ -43,6 +47,32 @@ namespace BraroRen.Tests
                 p.WaitForExit(60000);
                 return o + p.StandardError.ReadToEnd();
             }
+        }
+
+        /// <summary>Runs what a dialog's button runs (its private handler) while each message box it shows is
+        /// closed; returns their texts (Mono's message box keeps its text in msgbox_text).</summary>
+        public static List<string> Press(Form f, string handler, params object[] args)
+        {
+            var said = new List<string>();
+            FieldInfo text = typeof(MessageBox).GetNestedType("MessageBoxForm", BindingFlags.NonPublic)
+                .GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+            using (var t = new Timer { Interval = 100 })
+            {
+                t.Tick += delegate
+                {
+                    foreach (Form m in System.Windows.Forms.Application.OpenForms.Cast<Form>().Where(text.DeclaringType.IsInstanceOfType).ToList())
+                    { said.Add((string)text.GetValue(m)); m.Close(); }
+                };
+                t.Start();
+                f.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, args);
+            }
+            return said;
+        }
+
+        /// <summary>A dialog's private control.</summary>
+        public static T Field<T>(object o, string name)
+        {
+            return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
         }
 
         /// <summary>Opens a drawing as the active document of this process's AutoCAD stand-in.</summary>
