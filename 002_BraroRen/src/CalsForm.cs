@@ -204,9 +204,11 @@ namespace BraroRen
                 }
                 // Refreshed after the run so the list's result column shows per-drawing outcomes.
                 list.Refresh2();
+                // At most ten errors are listed, as the import summary does.
+                string errs = string.Concat(job.Errors.Take(10).Select(e => "\n · " + e));
                 if (job.Rows.Count == 0)
                 {
-                    Ui.Warn("내보낼 속성 블록(도곽)을 찾지 못했습니다.\n찾아볼 공간과 도곽 블록 이름을 확인해 주세요.", "PELVOVAN PLOT");
+                    Ui.Warn("내보낼 속성 블록(도곽)을 찾지 못했습니다.\n찾아볼 공간과 도곽 블록 이름을 확인해 주세요." + errs, "PELVOVAN PLOT");
                     return;
                 }
                 // Starts in the folder of the last workbook if there is one, otherwise in the
@@ -224,7 +226,7 @@ namespace BraroRen
                     // LastXlsx is updated only after Xlsx.Write returns without throwing.
                     try { Xlsx.Write(sd.FileName, "속성", CalsEngine.ToTable(job.Rows), null, 1); S.LastXlsx = sd.FileName; state.Save(); }
                     catch (System.Exception ex) { Ui.Warn("엑셀 파일을 저장하지 못했습니다: " + ex.Message, "PELVOVAN PLOT"); return; }
-                    if (Ui.Ask("속성 " + job.Rows.Count + "행을 내보냈습니다.\n" + sd.FileName + "\n\n지금 엑셀에서 열어 볼까요?", "PELVOVAN PLOT"))
+                    if (Ui.Ask("속성 " + job.Rows.Count + "행을 내보냈습니다.\n" + sd.FileName + errs + "\n\n지금 엑셀에서 열어 볼까요?", "PELVOVAN PLOT"))
                     {
                         // UseShellExecute must be true on .NET 8, where it defaults to false.
                         // Without it, starting a .xlsx path fails instead of opening the

@@ -36,6 +36,17 @@ namespace BraroRen.Tests
         }
 
         [Fact]
+        public void AnExportThatFindsNothingNamesTheDrawingsThatFailedFromTheKeptList()
+        {
+            string a = Host.Sample(), gone = Path.Combine(Path.GetDirectoryName(a), "gone.dwg");
+            var st = new CalsState();
+            st.S.FormName = "NOPE"; st.LastList.AddRange(new[] { a, gone });
+            List<string> said;
+            using (var f = new CalsForm(st)) said = Host.Press(f, "Go");
+            Assert.Contains("\n · gone.dwg : ", said.Single());
+        }
+
+        [Fact]
         public void ImportFindsFramesBySpaceAndSequenceWhenTheHandleIsGoneAndNeedsTheDrawingColumn()
         {
             string a = Host.Sample();
