@@ -84,6 +84,8 @@ namespace BraroRen
         FillPrinters();
         // The loaded setting's style wins over the one on screen, which FillStyles would keep.
         cbStyle.SelectedIndex = -1;
+        // FillStyles reads the box, so it is set first.
+        chkStb.Checked = S.HideStb;
         FillStyles();
         chkFit.Checked = S.FitToPaper; chkAuto.Checked = S.AutoFit;
         txtScale.Text = Util.Fmt(S.ScaleN);

@@ -169,6 +169,19 @@ namespace BraroRen.Tests
         }
 
         [Fact]
+        public void TheDialogComesBackWithTheKeptStbChoiceItsStyleAndTheDrawingList()
+        {
+            string dwg = Host.Sample();
+            var st = new MplState { LastList = { dwg }, LastStyles = { "acad.ctb" }, StyleSync = 1 };
+            st.Current.HideStb = false; st.Current.Style = "acad.stb";
+            using (var f = new MplForm(st, new MplRegistry(), null))
+            {
+                Assert.Equal("acad.stb", Host.Field<ComboBox>(f, "cbStyle").SelectedItem);
+                Assert.Equal(new[] { dwg + " acad.ctb" }, Host.Field<DwgListView>(f, "list").Items2.Select(i => i.Path + " " + i.Col2));
+            }
+        }
+
+        [Fact]
         public void ExtensionComesFromTheUserOrThePrinter()
         {
             Assert.Equal(".pdf", MplEngine.Extension(new MplSettings { UseExt = true, Ext = "pdf", Printer = "x.pc3" }));
