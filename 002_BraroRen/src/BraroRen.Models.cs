@@ -41,8 +41,8 @@ public static partial class AdnEngine {
 
  public static string TextFor(AdnSettings S, int n) {
  switch (S.Mode) {
-  // A failed parse leaves s0 at 0, not 1. With Start "3", the third frame (n=2) passes 5 to Pad.
-  case 0: { int s0 = 1; int.TryParse((S.Start ?? "1").Trim(), out s0); return S.Prefix + Util.Pad(s0 + n, S.Digits); }
+  // A failed parse starts at 1. With Start "3", the third frame (n=2) passes 5 to Pad.
+  case 0: { int s0; if (!int.TryParse((S.Start ?? "1").Trim(), out s0)) s0 = 1; return S.Prefix + Util.Pad(s0 + n, S.Digits); }
   // Every "?" gets the same number. Without Incr or a "?", each frame gets the text unchanged.
   case 1: { string t = S.Text ?? ""; return (S.Incr && t.Contains("?")) ? t.Replace("?", Util.Pad(S.StartVal + n, S.Digits)) : t; }
   default: return (n < S.Excel.Count) ? S.Excel[n] : "";
@@ -126,10 +126,11 @@ public static partial class AdnEngine {
    Point3d np = new Point3d(d.NameX, d.NameY, 0).TransformBy(f.X);
    // The radius is scaled by the block's X scale, but never by less than 0.5. With NameHeight 150
    // at scale 0.2, tol is 75 and EraseTextsNear searches 37.5 around the point.
-   EraseTextsNear(tr, btr, np, d.NameHeight * Math.Max(0.5, br.ScaleFactors.X));
+   string name = FileText(sess, d);
+   EraseTextsNear(tr, btr, np, d.NameHeight * Math.Max(0.5, br.ScaleFactors.X), d, name);
    // 이 문서가 지금 열려 있는 문서면 필드로, 아니면 일반 문구로
    bool isField = d.NameField && sess.Doc != null && sess.Doc == Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-   AddText(tr, db, btr, np, f.RotDeg + AngleOf(d.NameAngle), FileText(sess, d),
+   AddText(tr, db, btr, np, f.RotDeg + AngleOf(d.NameAngle), name,
            d.NameHeight, d.NameWidth, d.NameJust, d.NameLayer, d.NameColor, d.NameStyle, isField, d);
   }
  }
@@ -163,7 +164,7 @@ public static partial class AdnEngine {
   // Erasing happens after enumeration so the record isn't changed while it is being iterated.
   foreach (ObjectId id in ids) ((Entity)tr.GetObject(id, OpenMode.ForWrite)).Erase();
  }
- static void EraseTextsNear(Transaction tr, BlockTableRecord btr, Point3d p, double tol) {
+ static void EraseTextsNear(Transaction tr, BlockTableRecord btr, Point3d p, double tol, AdnFrameDef d, string name) {
   List<ObjectId> ids = new List<ObjectId>();
   foreach (ObjectId id in btr) {
    if (id.ObjectClass == null || id.ObjectClass.DxfName != "TEXT") continue;
@@ -171,10 +172,12 @@ public static partial class AdnEngine {
    // Left/baseline text has no meaningful AlignmentPoint, so Position is used instead.
    Point3d ap = (t.HorizontalMode == TextHorizontalMode.TextLeft && t.VerticalMode == TextVerticalMode.TextBase) ? t.Position : t.AlignmentPoint;
    if (ap.DistanceTo(p) > tol * 0.5) continue;
-   if (t.TextString.IndexOf('\\') >= 0) continue;
-   // Only text that looks like a file name (".dwg" or a field) is removed. Other notes near the
-   // point stay.
-   if (t.TextString.IndexOf(".dwg", StringComparison.OrdinalIgnoreCase) >= 0 || t.HasFields) ids.Add(id);
+   // A bare file name holds no backslash; a full path does.
+   if (t.TextString.IndexOf('\\') >= 0 && !d.NameFull) continue;
+   // Only text that looks like a file name (".dwg", a field, or the name being written) is removed.
+   // Other notes near the point stay.
+   if (t.TextString.IndexOf(".dwg", StringComparison.OrdinalIgnoreCase) >= 0 || t.HasFields
+       || string.Equals(t.TextString, name, StringComparison.OrdinalIgnoreCase)) ids.Add(id);
   }
   foreach (ObjectId id in ids) ((Entity)tr.GetObject(id, OpenMode.ForWrite)).Erase();
  }

@@ -32,6 +32,23 @@ namespace BraroRen.Tests
         }
 
         [Fact]
+        public void ARerunReplacesTheFileNameWithoutExtensionAndAFullPathWrittenOnWindows()
+        {
+            string p = Host.Sample();
+            AdnFrameDef d = CellDef();
+            d.ShowName = true; d.NameX = 225; d.NameY = 7.5; d.NameHeight = 5;
+            AdnEngine.Run(Job(new AdnSettings(), d, p));
+            AdnEngine.Run(Job(new AdnSettings(), d, p));
+            Assert.Equal("sample", At(Read(p), 225, 7.5).Single());
+
+            string q = Host.Sample();
+            File.AppendAllText(q, @"TEXT|h=90|owner=30|layer=0|pos=225,5,0|align=225,7.5,0|height=5|style=20|hmode=0|vmode=2|text=C:\\도면\\sample.dwg" + "\n");
+            d.NameFull = true; d.NameExt = true;
+            AdnEngine.Run(Job(new AdnSettings(), d, q));
+            Assert.Equal(q, At(Read(q), 225, 7.5).Single());
+        }
+
+        [Fact]
         public void TextForWritesNumbersTextWithTheCounterAndCells()
         {
             var s = new AdnSettings { Prefix = "P-", Start = "7", Digits = 3 };
