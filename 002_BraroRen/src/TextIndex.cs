@@ -59,7 +59,9 @@ namespace BraroRen
                     {
                         try
                         {
-                            ObjectId subId = br.IsDynamicBlock ? br.DynamicBlockTableRecord : br.BlockTableRecord;
+                            // A dynamic block insert shows its anonymous record (its current
+                            // visibility state and stretch), not the dynamic definition.
+                            ObjectId subId = br.BlockTableRecord;
                             if (subId.IsNull) continue;
                             string subName = blockName;
                             try { subName = ((BlockTableRecord)tr.GetObject(subId, OpenMode.ForRead)).Name; } catch { }
