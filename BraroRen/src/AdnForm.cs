@@ -141,7 +141,7 @@ namespace BraroRen
             list.ListChanged += delegate { lblCount.Text = list.CountText; };
             list.SelectedIndexChanged += delegate {
                 // Shows the path of the first selected drawing, or empty when nothing is selected.
-                txtSel.Text = list.SelectedItems2.FirstOrDefault()?.Path ?? "";
+                txtSel.Text = list.SelectedDrawings.FirstOrDefault()?.Path ?? "";
             };
             lblCount = Ui.Lbl(r1, "", 10, 282, 372, 17, true);
             System.Windows.Forms.Label l1 = Ui.Lbl(r1, "경로 :", 10, 312, 0, 17, false);
@@ -165,8 +165,8 @@ namespace BraroRen
 
         void Load()
         {
-            list.Items2.Clear();
-            list.Items2.AddRange(state.LastList.Select(p => new DwgItem { Path = p }));
+            list.Drawings.Clear();
+            list.Drawings.AddRange(state.LastList.Select(p => new DwgItem { Path = p }));
             Parts.FillLayers(cbLayer, S.Layer);
             Parts.FillColors(cbColor, S.Color);
             Parts.FillStyles(cbFont, S.Font);
@@ -200,10 +200,10 @@ namespace BraroRen
             // Load clears the list first, so the active drawing is added when the form appears
             // only if nothing was added in between.
             Shown += delegate {
-                if (list.Items2.Count == 0) list.AddActive();
-                list.Refresh2();
+                if (list.Drawings.Count == 0) list.AddActive();
+                list.RefreshRows();
             };
-            list.Refresh2();
+            list.RefreshRows();
         }
 
         void Capture()
@@ -230,7 +230,7 @@ namespace BraroRen
             S.Layer = cbLayer.SelectedItem as string ?? "0";
             S.Color = cbColor.SelectedItem as string ?? "ByLayer";
             S.Font = cbFont.SelectedItem as string ?? "Standard";
-            state.LastList = list.Items2.Select(x => x.Path).ToList();
+            state.LastList = list.Drawings.Select(x => x.Path).ToList();
             state.Save();
             reg.Save();
         }
@@ -366,12 +366,12 @@ namespace BraroRen
                 // Only the active drawing is processed. The matching list entry is reused so its
                 // result shows in the list. Otherwise a temporary item is used that is never added
                 // to the list.
-                DwgItem one = list.Items2.FirstOrDefault(i => DwgSession.SamePath(i.Path, doc.Name));
+                DwgItem one = list.Drawings.FirstOrDefault(i => DwgSession.SamePath(i.Path, doc.Name));
                 if (one == null) { one = new DwgItem(); one.Path = doc.Name; }
                 job.Files.Add(one);
             }
             else {
-                job.Files.AddRange(list.Items2);
+                job.Files.AddRange(list.Drawings);
             }
             if (job.Files.Count == 0) {
                 Ui.Warn("대상 도면이 비어 있습니다.", "PELVOVAN PLOT");
@@ -396,7 +396,7 @@ namespace BraroRen
                 catch (Exception ex) { job.Errors.Add(ex.Message); Util.Log("ADN: " + ex); }
                 pf.Close();
             }
-            list.Refresh2();
+            list.RefreshRows();
 
             var sb = new System.Text.StringBuilder();
             sb.AppendLine("도곽 번호 입력을 마쳤습니다.\n번호를 넣은 도곽 : " + job.Written + "개");

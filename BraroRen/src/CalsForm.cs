@@ -84,11 +84,11 @@ namespace BraroRen
                 // Copied into a per-iteration local because the for-loop variable is shared across
                 // iterations. Capturing i directly would give every button the value 4.
                 string key = addKind[i];
-                Ui.Btn(liSec, add[i], 10 + i * 114, 28, 108, 26, (s, e) => list.Do(key));
+                Ui.Btn(liSec, add[i], 10 + i * 114, 28, 108, 26, (s, e) => list.AddByKind(key));
             }
             Ui.Btn(liSec, "선택 도면 열기", 10, 58, 104, 26, (s, e) => list.OpenSelected());
             Ui.Btn(liSec, "빼기", 120, 58, 50, 26, (s, e) => list.RemoveSelected());
-            Ui.Btn(liSec, "비우기", 176, 58, 56, 26, (s, e) => list.Clear2());
+            Ui.Btn(liSec, "비우기", 176, 58, 56, 26, (s, e) => list.ClearDrawings());
             // MoveSelected codes, matching the button labels: 1 forward, 2 back, 0 to the front, 3
             // to the back.
             Ui.Btn(liSec, "앞으로", 246, 58, 50, 26, (s, e) => list.MoveSelected(1));
@@ -130,15 +130,15 @@ namespace BraroRen
             // Invariant culture keeps a '.' decimal separator, so a tolerance of 10 shows as
             // "10.0" on every locale.
             txtTol.Text = S.Tol.ToString("0.0", CultureInfo.InvariantCulture);
-            list.Items2.AddRange(state.LastList.Select(p => new DwgItem { Path = p }));
+            list.Drawings.AddRange(state.LastList.Select(p => new DwgItem { Path = p }));
             // Runs once the dialog is visible. The active drawing is added only when the restored
             // list is empty, so a saved list is left untouched.
             Shown += (s, e) =>
             {
-                if (list.Items2.Count == 0) list.AddActive();
-                list.Refresh2();
+                if (list.Drawings.Count == 0) list.AddActive();
+                list.RefreshRows();
             };
-            list.Refresh2();
+            list.RefreshRows();
             UpdateUi();
         }
 
@@ -153,7 +153,7 @@ namespace BraroRen
             S.Tol = Util.ParseDouble(txtTol.Text, 10);
             // The target list is persisted as plain paths so it can be restored when the dialog
             // next opens.
-            state.LastList = list.Items2.Select(i => i.Path).ToList();
+            state.LastList = list.Drawings.Select(i => i.Path).ToList();
             state.Save();
         }
 
@@ -181,9 +181,9 @@ namespace BraroRen
             // Settings are saved before any check, so they persist even when the list is empty or
             // a file dialog is cancelled.
             Capture();
-            if (list.Items2.Count == 0) { Ui.Warn("대상 도면이 비어 있습니다.", "PELVOVAN PLOT"); return; }
+            if (list.Drawings.Count == 0) { Ui.Warn("대상 도면이 비어 있습니다.", "PELVOVAN PLOT"); return; }
             var job = new CalsJob { S = S };
-            job.Files.AddRange(list.Items2);
+            job.Files.AddRange(list.Drawings);
             // Flipped by the progress form's Cancel button and read back through job.Cancelled
             // while the engine runs.
             bool cancel = false;
@@ -203,7 +203,7 @@ namespace BraroRen
                     pf.Close();
                 }
                 // Refreshed after the run so the list's result column shows per-drawing outcomes.
-                list.Refresh2();
+                list.RefreshRows();
                 // At most ten errors are listed, as the import summary does.
                 string errs = string.Concat(job.Errors.Take(10).Select(e => "\n · " + e));
                 if (job.Rows.Count == 0)
@@ -257,7 +257,7 @@ namespace BraroRen
                     catch (System.Exception ex) { job.Errors.Add(ex.Message); Util.Log("CALS import: " + ex); }
                     pf.Close();
                 }
-                list.Refresh2();
+                list.RefreshRows();
                 var sb = new System.Text.StringBuilder("도면에 반영했습니다.\n바뀐 속성 값 : " + changed + "개");
                 // At most ten errors are listed so the message box stays a readable size.
                 foreach (var e in job.Errors.Take(10)) sb.Append("\n · " + e);

@@ -150,15 +150,15 @@ namespace BraroRen
             numDig.Value = Math.Max(1, Math.Min(9, S.Digits));
             lblFrame.Text = string.IsNullOrEmpty(S.Frame.BlockName) ? "없음" : S.Frame.BlockName;
             RefreshPhrase();
-            list.Items2.AddRange(state.LastList.Select(p => new DwgItem { Path = p }));
+            list.Drawings.AddRange(state.LastList.Select(p => new DwgItem { Path = p }));
             Shown += delegate
             {
                 // If nothing is listed when the dialog appears, the active drawing is added, so a
                 // single open drawing can be split without adding it by hand.
-                if (list.Items2.Count == 0) list.AddActive();
-                list.Refresh2();
+                if (list.Drawings.Count == 0) list.AddActive();
+                list.RefreshRows();
             };
-            list.Refresh2();
+            list.RefreshRows();
         }
 
         void Capture()
@@ -173,7 +173,7 @@ namespace BraroRen
             S.Suffix = txtSuf.Text;
             S.Digits = (int)numDig.Value;
             // Only the paths are kept between sessions; per-item results are not saved.
-            state.LastList = list.Items2.Select(i => i.Path).ToList();
+            state.LastList = list.Drawings.Select(i => i.Path).ToList();
             state.Save();
         }
 
@@ -366,11 +366,11 @@ namespace BraroRen
                 // In this mode only the active drawing is processed, because the handles belong to
                 // it. Its list item is reused when present so the result column updates; otherwise
                 // a temporary item is used and not added to the list.
-                DwgItem cur = list.Items2.FirstOrDefault(i => DwgSession.SamePath(i.Path, doc.Name));
+                DwgItem cur = list.Drawings.FirstOrDefault(i => DwgSession.SamePath(i.Path, doc.Name));
                 if (cur == null) { cur = new DwgItem(); cur.Path = doc.Name; }
                 dw.Add(cur);
             }
-            else job.Files.AddRange(list.Items2);
+            else job.Files.AddRange(list.Drawings);
 
             if (job.Files.Count == 0) { Ui.Warn("대상 도면이 비어 있습니다.", "PELVOVAN PLOT"); return; }
 
@@ -389,7 +389,7 @@ namespace BraroRen
                 pf.Close();
             }
 
-            list.Refresh2();
+            list.RefreshRows();
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             sb.Append("도곽 분할 저장을 마쳤습니다.\n저장한 파일 : " + job.Outputs.Count + "개");
             // Only the folder of the first output is shown.

@@ -130,7 +130,7 @@ namespace BraroRen
             list.Left = 10; list.Top = 50; list.Width = 372; list.Height = 126;
             r1.Controls.Add(list);
             list.ListChanged += delegate { lblCount.Text = list.CountText; };
-            list.SelectedIndexChanged += delegate { txtSel.Text = list.SelectedItems2.FirstOrDefault()?.Path ?? ""; };
+            list.SelectedIndexChanged += delegate { txtSel.Text = list.SelectedDrawings.FirstOrDefault()?.Path ?? ""; };
             lblCount = Ui.Lbl(r1, "", 10, 184, 372, 17, true);
             Label l7 = Ui.Lbl(r1, "경로 :", 10, 210, 0, 17, false);
             txtSel = Ui.Txt(r1, Ui.After(l7, 6), 206, RW - Ui.After(l7, 6) - 12, "", true);
@@ -163,8 +163,8 @@ namespace BraroRen
 
         void LoadUi()
         {
-            list.Items2.Clear();
-            list.Items2.AddRange(state.LastList.Select(p => new DwgItem { Path = p }));
+            list.Drawings.Clear();
+            list.Drawings.AddRange(state.LastList.Select(p => new DwgItem { Path = p }));
             FillCols(0);
             numMul.Value = Math.Max(1, Math.Min(100000, S.Multiplier));
             Parts.FillLayers(cbLineLayer, S.LineLayer);
@@ -187,10 +187,10 @@ namespace BraroRen
             // As in the other dialogs, the active drawing is listed when the dialog appears with an
             // empty list.
             Shown += delegate {
-                if (list.Items2.Count == 0) list.AddActive();
-                list.Refresh2();
+                if (list.Drawings.Count == 0) list.AddActive();
+                list.RefreshRows();
             };
-            list.Refresh2();
+            list.RefreshRows();
         }
 
         void Capture()
@@ -213,7 +213,7 @@ namespace BraroRen
             S.ToExcel = rbXls.Checked;
             S.XlsName = cbXlsName.SelectedIndex;
             S.XlsLines = chkXlsLines.Checked;
-            state.LastList = list.Items2.Select(x => x.Path).ToList();
+            state.LastList = list.Drawings.Select(x => x.Path).ToList();
             state.Save();
             reg.Save();
         }
@@ -367,12 +367,12 @@ namespace BraroRen
                 if (handles.Count == 0) return;
                 job.OnlyHandles = handles;
                 // The handles belong to the active drawing, so only it is read.
-                DwgItem one = list.Items2.FirstOrDefault(i => DwgSession.SamePath(i.Path, doc.Name));
+                DwgItem one = list.Drawings.FirstOrDefault(i => DwgSession.SamePath(i.Path, doc.Name));
                 if (one == null) { one = new DwgItem(); one.Path = doc.Name; }
                 job.Files.Add(one);
             }
             else {
-                job.Files.AddRange(list.Items2);
+                job.Files.AddRange(list.Drawings);
             }
             if (job.Files.Count == 0) {
                 Ui.Warn("대상 도면이 비어 있습니다.", "PELVOVAN PLOT");
@@ -389,7 +389,7 @@ namespace BraroRen
                 catch (Exception ex) { job.Errors.Add(ex.Message); Util.Log("DTC: " + ex); }
                 pf.Close();
             }
-            list.Refresh2();
+            list.RefreshRows();
 
             var sb = new System.Text.StringBuilder();
             if (job.Rows.Count == 0) {

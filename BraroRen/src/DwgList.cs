@@ -27,7 +27,7 @@ namespace BraroRen
         /// <summary>대화상자가 닫힌 뒤 열 도면(OpenSelected 가 모으고 OpenPending 이 연다).</summary>
         static readonly List<string> pending = new List<string>();
 
-        public List<DwgItem> Items2 = new List<DwgItem>();
+        public List<DwgItem> Drawings = new List<DwgItem>();
         /// <summary>새로 넣는 도면의 Col2 (다중 출력에서는 지금 고른 플롯 스타일).</summary>
         public string DefaultCol2 = "";
         public event EventHandler ListChanged;
@@ -41,11 +41,11 @@ namespace BraroRen
             Columns.Add("도면", 200);
             Columns.Add(col2Title, 150);
             ContextMenuStrip cm = new ContextMenuStrip { Font = Ui.F };
-            foreach (string k in new[] { AddFiles, AddFolder, AddActiveKey, AddOpen }) { string key = k; cm.Items.Add(key, null, delegate { Do(key); }); }
+            foreach (string k in new[] { AddFiles, AddFolder, AddActiveKey, AddOpen }) { string key = k; cm.Items.Add(key, null, delegate { AddByKind(key); }); }
             cm.Items.Add(new ToolStripSeparator());
             cm.Items.Add("선택 도면 열기", null, delegate { OpenSelected(); });
             cm.Items.Add("목록에서 빼기", null, delegate { RemoveSelected(); });
-            cm.Items.Add("목록 비우기", null, delegate { Clear2(); });
+            cm.Items.Add("목록 비우기", null, delegate { ClearDrawings(); });
             cm.Items.Add(new ToolStripSeparator());
             string[] moves = { "맨 앞으로", "앞으로", "뒤로", "맨 뒤로" };
             for (int i = 0; i < 4; i++) { int m = i; cm.Items.Add(moves[i], null, delegate { MoveSelected(m); }); }
@@ -71,12 +71,12 @@ namespace BraroRen
             Resize += delegate { if (Columns.Count == 2) Columns[0].Width = Math.Max(120, ClientSize.Width - Columns[1].Width - 4); };
         }
 
-        public IEnumerable<DwgItem> SelectedItems2
+        public IEnumerable<DwgItem> SelectedDrawings
         {
             get { return SelectedItems.Cast<ListViewItem>().Select(li => (DwgItem)li.Tag).ToList(); }
         }
 
-        public string CountText { get { return "도면 " + Items2.Count + "개"; } }
+        public string CountText { get { return "도면 " + Drawings.Count + "개"; } }
 
         static bool IsDwg(string p)
         {
@@ -88,13 +88,13 @@ namespace BraroRen
             return Directory.GetFiles(dir, "*.*", SearchOption.AllDirectories).Where(IsDwg).OrderBy(p => p, Comparer<string>.Create(Util.NaturalCompare));
         }
 
-        /// <summary>목록을 Items2 대로 다시 그린다. 고른 줄은 그대로 둔다.</summary>
-        public void Refresh2()
+        /// <summary>목록을 Drawings 대로 다시 그린다. 고른 줄은 그대로 둔다.</summary>
+        public void RefreshRows()
         {
-            HashSet<DwgItem> sel = new HashSet<DwgItem>(SelectedItems2);
+            HashSet<DwgItem> sel = new HashSet<DwgItem>(SelectedDrawings);
             BeginUpdate();
             Items.Clear();
-            foreach (DwgItem it in Items2)
+            foreach (DwgItem it in Drawings)
             {
                 ListViewItem li = new ListViewItem(it.Name) { ToolTipText = it.Path, Tag = it };
                 li.SubItems.Add(it.Col2 ?? "");
@@ -109,12 +109,12 @@ namespace BraroRen
         public void AddPaths(IEnumerable<string> paths)
         {
             foreach (string p in paths)
-                if (!string.IsNullOrEmpty(p) && !Items2.Any(i => DwgSession.SamePath(i.Path, p)))
-                    Items2.Add(new DwgItem { Path = p, Col2 = DefaultCol2 });
-            Refresh2();
+                if (!string.IsNullOrEmpty(p) && !Drawings.Any(i => DwgSession.SamePath(i.Path, p)))
+                    Drawings.Add(new DwgItem { Path = p, Col2 = DefaultCol2 });
+            RefreshRows();
         }
 
-        public void Do(string kind)
+        public void AddByKind(string kind)
         {
             switch (kind)
             {
@@ -140,7 +140,7 @@ namespace BraroRen
         /// <summary>고른 도면은 이 대화상자가 닫힌 뒤 AutoCAD 에서 연다.</summary>
         public void OpenSelected()
         {
-            List<string> l = SelectedItems2.Select(i => i.Path).ToList();
+            List<string> l = SelectedDrawings.Select(i => i.Path).ToList();
             if (l.Count == 0) return;
             foreach (string p in l) if (!pending.Any(x => DwgSession.SamePath(x, p))) pending.Add(p);
             Ui.Info("고른 도면 " + l.Count + "개는 이 창을 닫으면 열립니다.", "PELVOVAN PLOT");
@@ -169,40 +169,40 @@ namespace BraroRen
 
         public void RemoveSelected()
         {
-            HashSet<DwgItem> sel = new HashSet<DwgItem>(SelectedItems2);
-            Items2.RemoveAll(sel.Contains);
-            Refresh2();
+            HashSet<DwgItem> sel = new HashSet<DwgItem>(SelectedDrawings);
+            Drawings.RemoveAll(sel.Contains);
+            RefreshRows();
         }
 
-        public void Clear2() { Items2.Clear(); Refresh2(); }
+        public void ClearDrawings() { Drawings.Clear(); RefreshRows(); }
 
         /// <summary>0 맨 앞으로, 1 한 칸 앞으로, 2 한 칸 뒤로, 3 맨 뒤로. 고른 줄끼리의 순서는 그대로.</summary>
         public void MoveSelected(int mode)
         {
-            List<DwgItem> sel = SelectedItems2.ToList();
+            List<DwgItem> sel = SelectedDrawings.ToList();
             if (sel.Count == 0) return;
             if (mode == 0 || mode == 3)
             {
-                List<DwgItem> rest = Items2.Where(i => !sel.Contains(i)).ToList();
-                Items2 = mode == 0 ? sel.Concat(rest).ToList() : rest.Concat(sel).ToList();
+                List<DwgItem> rest = Drawings.Where(i => !sel.Contains(i)).ToList();
+                Drawings = mode == 0 ? sel.Concat(rest).ToList() : rest.Concat(sel).ToList();
             }
             else if (mode == 1)
             {
-                for (int i = 1; i < Items2.Count; i++)
-                    if (sel.Contains(Items2[i]) && !sel.Contains(Items2[i - 1])) { DwgItem t = Items2[i]; Items2[i] = Items2[i - 1]; Items2[i - 1] = t; }
+                for (int i = 1; i < Drawings.Count; i++)
+                    if (sel.Contains(Drawings[i]) && !sel.Contains(Drawings[i - 1])) { DwgItem t = Drawings[i]; Drawings[i] = Drawings[i - 1]; Drawings[i - 1] = t; }
             }
             else
             {
-                for (int i = Items2.Count - 2; i >= 0; i--)
-                    if (sel.Contains(Items2[i]) && !sel.Contains(Items2[i + 1])) { DwgItem t = Items2[i]; Items2[i] = Items2[i + 1]; Items2[i + 1] = t; }
+                for (int i = Drawings.Count - 2; i >= 0; i--)
+                    if (sel.Contains(Drawings[i]) && !sel.Contains(Drawings[i + 1])) { DwgItem t = Drawings[i]; Drawings[i] = Drawings[i + 1]; Drawings[i + 1] = t; }
             }
-            Refresh2();
+            RefreshRows();
         }
 
         public void SortByName(bool ascending)
         {
-            Items2.Sort((a, b) => ascending ? Util.NaturalCompare(a.Name, b.Name) : Util.NaturalCompare(b.Name, a.Name));
-            Refresh2();
+            Drawings.Sort((a, b) => ascending ? Util.NaturalCompare(a.Name, b.Name) : Util.NaturalCompare(b.Name, a.Name));
+            RefreshRows();
         }
     }
 }

@@ -114,9 +114,9 @@ namespace BraroRen
         numCopies.Value = Math.Max(1, Math.Min(999, S.Copies));
         chkCollate.Checked = S.Collate; chkReverse.Checked = S.Reverse;
         chkScaleLw.Checked = S.ScaleLw; chkModelTop.Checked = S.ModelOnTop;
-        list.Items2.Clear();
+        list.Drawings.Clear();
         for (int i = 0; i < state.LastList.Count; i++)
-          list.Items2.Add(new DwgItem { Path = state.LastList[i], Col2 = i < state.LastStyles.Count ? state.LastStyles[i] : "" });
+          list.Drawings.Add(new DwgItem { Path = state.LastList[i], Col2 = i < state.LastStyles.Count ? state.LastStyles[i] : "" });
         RefreshFavs();
         expanded = state.Expanded;
       }
@@ -127,17 +127,17 @@ namespace BraroRen
       // StyleSync is saved with the state. The first load gives every entry the current style, and
       // later loads fill only entries that have none.
       state.StyleSync = 1;
-      foreach (var it in list.Items2)
+      foreach (var it in list.Drawings)
         if (firstTime || string.IsNullOrEmpty(it.Col2)) it.Col2 = CurrentStyleName();
       list.DefaultCol2 = prevStyle = CurrentStyleName();
-      list.Refresh2();
+      list.RefreshRows();
       ScaleUi(); FileUi(); AreaUi();
       ApplyExpanded();
       // Shown fires only once per form, so this handler matters only for the first load.
       Shown += delegate
       {
         // An empty list starts with the active drawing.
-        if (list.Items2.Count == 0) list.AddActive();
+        if (list.Drawings.Count == 0) list.AddActive();
         list.DefaultCol2 = CurrentStyleName();
         UpdatePreview();
       };
@@ -156,11 +156,11 @@ namespace BraroRen
       // Styles given to single drawings stay as they are. The match ignores case because these are
       // file names.
       string now = CurrentStyleName();
-      foreach (var it in list.Items2)
+      foreach (var it in list.Drawings)
         if (string.IsNullOrEmpty(it.Col2) || string.Equals(it.Col2, prevStyle, StringComparison.OrdinalIgnoreCase))
           it.Col2 = now;
       list.DefaultCol2 = now; prevStyle = now;
-      list.Refresh2();
+      list.RefreshRows();
     }
 
     // ── 컨트롤 → 설정 ──
@@ -198,8 +198,8 @@ namespace BraroRen
       S.Copies = (int)numCopies.Value; S.Collate = chkCollate.Checked; S.Reverse = chkReverse.Checked;
       S.ScaleLw = chkScaleLw.Checked; S.ModelOnTop = chkModelTop.Checked;
       // Paths and styles are saved as two parallel lists, in list order.
-      state.LastList = list.Items2.Select(i => i.Path).ToList();
-      state.LastStyles = list.Items2.Select(i => i.Col2).ToList();
+      state.LastList = list.Drawings.Select(i => i.Path).ToList();
+      state.LastStyles = list.Drawings.Select(i => i.Col2).ToList();
       state.Expanded = expanded;
       // Every Capture writes state and registry to disk, including the ones done for previews and
       // favorites.
@@ -409,15 +409,15 @@ namespace BraroRen
         case "선택 도면만 스타일 적용":
         {
           string st = CurrentStyleName();
-          foreach (var it in list.SelectedItems2) it.Col2 = st;
-          list.Refresh2();
+          foreach (var it in list.SelectedDrawings) it.Col2 = st;
+          list.RefreshRows();
           break;
         }
         case "모든 도면에 스타일 적용":
         {
           string st = CurrentStyleName();
-          foreach (var it in list.Items2) it.Col2 = st;
-          list.Refresh2();
+          foreach (var it in list.Drawings) it.Col2 = st;
+          list.RefreshRows();
           break;
         }
         case "현재 목록 저장":
@@ -427,7 +427,7 @@ namespace BraroRen
             dlg.Filter = "도면 목록 (*.ijl)|*.ijl"; dlg.FileName = "도면목록.ijl";
             if (dlg.ShowDialog() != DialogResult.OK) return;
             // One line per drawing as "path|style", in UTF-8. Windows paths cannot contain '|'.
-            File.WriteAllLines(dlg.FileName, list.Items2.Select(i => i.Path + "|" + i.Col2), Encoding.UTF8);
+            File.WriteAllLines(dlg.FileName, list.Drawings.Select(i => i.Path + "|" + i.Col2), Encoding.UTF8);
           }
           break;
         }
@@ -437,16 +437,16 @@ namespace BraroRen
           {
             dlg.Filter = "도면 목록 (*.ijl;*.zdl)|*.ijl;*.zdl";
             if (dlg.ShowDialog() != DialogResult.OK) return;
-            list.Items2.Clear();
+            list.Drawings.Clear();
             foreach (string line in File.ReadAllLines(dlg.FileName, Encoding.UTF8))
             {
               string[] p = line.Split('|');
               // Lines whose drawing no longer exists are skipped. A missing style falls back to
               // the current one.
               if (p.Length == 0 || !File.Exists(p[0])) continue;
-              list.Items2.Add(new DwgItem { Path = p[0], Col2 = p.Length > 1 && p[1].Length > 0 ? p[1] : CurrentStyleName() });
+              list.Drawings.Add(new DwgItem { Path = p[0], Col2 = p.Length > 1 && p[1].Length > 0 ? p[1] : CurrentStyleName() });
             }
-            list.Refresh2();
+            list.RefreshRows();
           }
           break;
         }
@@ -454,10 +454,10 @@ namespace BraroRen
           ShowPreview(Ap.Application.DocumentManager.MdiActiveDocument?.Name, false);
           break;
         case "선택 도면 미리보기":
-          ShowPreview(list.SelectedItems2.FirstOrDefault()?.Path, false);
+          ShowPreview(list.SelectedDrawings.FirstOrDefault()?.Path, false);
           break;
         case "선택 도곽 미리보기":
-          ShowPreview(list.SelectedItems2.FirstOrDefault()?.Path, true);
+          ShowPreview(list.SelectedDrawings.FirstOrDefault()?.Path, true);
           break;
       }
     }
@@ -465,7 +465,7 @@ namespace BraroRen
     // ── 미리보기 ──
     void UpdatePreview()
     {
-      string p = list.SelectedItems2.FirstOrDefault()?.Path ?? list.Items2.FirstOrDefault()?.Path;
+      string p = list.SelectedDrawings.FirstOrDefault()?.Path ?? list.Drawings.FirstOrDefault()?.Path;
       if (p != null) ShowPreview(p, true);
     }
 
@@ -529,13 +529,13 @@ namespace BraroRen
       if (f == null) return;
       // LoadFromSettings clears the drawing list, so the list is copied first and put back
       // afterwards.
-      var keep = list.Items2.ToList();   // 설정을 불러와도 도면 목록은 그대로 둔다.
+      var keep = list.Drawings.ToList();   // 설정을 불러와도 도면 목록은 그대로 둔다.
       // The favorite's settings are copied, so later edits to the controls don't change the stored
       // favorite.
       state.Current = f.S.Copy(); S = state.Current;
       LoadFromSettings();
-      list.Items2 = keep;
-      list.Refresh2();
+      list.Drawings = keep;
+      list.RefreshRows();
       txtFavName.Text = f.Name;
       // LoadFromSettings clears the combo's selection; it is put back so the delete button finds
       // the loaded favorite.
@@ -714,7 +714,7 @@ namespace BraroRen
       // The job gets copies of the settings, list items and windows, so later changes in the form
       // don't reach a running job.
       MplJob job = new MplJob { S = S.Copy(), Reg = reg };
-      foreach (var it in list.Items2) job.Files.Add(new DwgItem { Path = it.Path, Col2 = it.Col2 });
+      foreach (var it in list.Drawings) job.Files.Add(new DwgItem { Path = it.Path, Col2 = it.Col2 });
       job.UserWindows = userWins.ToList();
       return job;
     }
@@ -775,7 +775,7 @@ namespace BraroRen
         // Only the active drawing is plotted. It keeps its style from the list if it is listed
         // there.
         job.Files = new List<DwgItem> { new DwgItem { Path = doc.Name, Col2 = CurrentStyleName() } };
-        var cur = list.Items2.FirstOrDefault(i => DwgSession.SamePath(i.Path, doc.Name));
+        var cur = list.Drawings.FirstOrDefault(i => DwgSession.SamePath(i.Path, doc.Name));
         if (cur != null) job.Files[0].Col2 = cur.Col2;
       }
       if (job.Files.Count == 0) { Ui.Warn("출력할 도면이 목록에 없습니다.", "PELVOVAN PLOT"); return; }
@@ -864,7 +864,7 @@ namespace BraroRen
       gList.Controls.Add(list);
       list.ListChanged += delegate { lblCount.Text = list.CountText; };
       list.ExtraAction += OnListExtra;
-      list.SelectedIndexChanged += delegate { txtSelPath.Text = list.SelectedItems2.FirstOrDefault()?.Path ?? ""; };
+      list.SelectedIndexChanged += delegate { txtSelPath.Text = list.SelectedDrawings.FirstOrDefault()?.Path ?? ""; };
       lblCount = Ui.Lbl(gList, "", 10, 332, 100, 17, true);
       Label lP = Ui.Lbl(gList, "경로 :", 112, 332);
       // The width makes the box end 10 px inside the 396 px group.

@@ -288,7 +288,7 @@ namespace BraroRen
             pendingTag = lv.SelectedItems[0].Text;
             // Until "태그 더하기" is first pressed, each row click replaces the list with that single
             // tag. After that, clicks only set pendingTag and the list grows only through AddTag.
-            if (!added) { Tags = new List<string> { pendingTag }; Refresh2(); }
+            if (!added) { Tags = new List<string> { pendingTag }; ShowTags(); }
         }
 
         private void AddTag()
@@ -299,10 +299,10 @@ namespace BraroRen
             // The same tag can be appended more than once and then appears repeatedly in both
             // joined texts.
             Tags.Add(pendingTag);
-            Refresh2();
+            ShowTags();
         }
 
-        private void Refresh2()
+        private void ShowTags()
         {
             // The separator is read at refresh time. Editing txtSep does not redraw the texts
             // until the next row click or add.

@@ -85,11 +85,11 @@ namespace BraroRen
             {
                 // A per-iteration copy, so each button keeps its own kind.
                 string key = addKind[i];
-                Ui.Btn(liSec, add[i], 10 + i * 114, 28, 108, 26, (s, e) => list.Do(key));
+                Ui.Btn(liSec, add[i], 10 + i * 114, 28, 108, 26, (s, e) => list.AddByKind(key));
             }
             Ui.Btn(liSec, "선택 도면 열기", 10, 58, 104, 26, (s, e) => list.OpenSelected());
             Ui.Btn(liSec, "빼기", 120, 58, 50, 26, (s, e) => list.RemoveSelected());
-            Ui.Btn(liSec, "비우기", 176, 58, 56, 26, (s, e) => list.Clear2());
+            Ui.Btn(liSec, "비우기", 176, 58, 56, 26, (s, e) => list.ClearDrawings());
             Ui.Btn(liSec, "앞으로", 246, 58, 50, 26, (s, e) => list.MoveSelected(1));
             Ui.Btn(liSec, "뒤로", 302, 58, 50, 26, (s, e) => list.MoveSelected(2));
             Ui.Btn(liSec, "맨 앞", 358, 58, 50, 26, (s, e) => list.MoveSelected(0));
@@ -149,7 +149,7 @@ namespace BraroRen
             S.RenameDims = chkRenD.Checked;
             S.DimPattern = cbDPat.SelectedIndex;
             S.BlockExclude = txtExcl.Text.Trim();
-            state.LastList = list.Items2.Select(i => i.Path).ToList();
+            state.LastList = list.Drawings.Select(i => i.Path).ToList();
             state.Save();
         }
 
@@ -185,9 +185,9 @@ namespace BraroRen
         {
             // Settings are saved before any check, so they persist even when nothing runs.
             Capture();
-            if (list.Items2.Count == 0) { Ui.Warn("삽입할 도면이 비어 있습니다.", "PELVOVAN PLOT"); return; }
+            if (list.Drawings.Count == 0) { Ui.Warn("삽입할 도면이 비어 있습니다.", "PELVOVAN PLOT"); return; }
             MuinJob job = new MuinJob { S = S };
-            job.Files.AddRange(list.Items2);
+            job.Files.AddRange(list.Drawings);
             // Results of an earlier run are cleared, so a cancelled run shows which files it reached.
             foreach (DwgItem it in job.Files) it.Col2 = "";
             bool cancel = false;
@@ -201,7 +201,7 @@ namespace BraroRen
                 catch (Exception ex) { job.Errors.Add(ex.Message); Util.Log("MUIN run: " + ex); }
                 pf.Close();
             }
-            list.Refresh2();
+            list.RefreshRows();
             System.Text.StringBuilder sb = new System.Text.StringBuilder("다중 삽입을 마쳤습니다.\n넣은 도면 : " + job.Inserted + "개 / " + job.Files.Count + "개");
             // At most ten errors, so the message box stays readable.
             foreach (string e in job.Errors.Take(10)) sb.Append("\n · " + e);

@@ -164,8 +164,8 @@ namespace BraroRen.Tests
             list.Items[2].Selected = true;
             list.MoveSelected(1);
             list.MoveSelected(1);
-            Assert.Equal(new[] { "d10.dwg", "d1.dwg", "d2.dwg", "mine.dwg" }, list.Items2.Select(i => i.Name));
-            Assert.Equal(new[] { "d10.dwg" }, list.SelectedItems2.Select(i => i.Name));
+            Assert.Equal(new[] { "d10.dwg", "d1.dwg", "d2.dwg", "mine.dwg" }, list.Drawings.Select(i => i.Name));
+            Assert.Equal(new[] { "d10.dwg" }, list.SelectedDrawings.Select(i => i.Name));
         }
 
         [Fact]
@@ -177,7 +177,7 @@ namespace BraroRen.Tests
             using (var f = new MplForm(st, new MplRegistry(), null))
             {
                 Assert.Equal("acad.stb", Host.Field<ComboBox>(f, "cbStyle").SelectedItem);
-                Assert.Equal(new[] { dwg + " acad.ctb" }, Host.Field<DwgListView>(f, "list").Items2.Select(i => i.Path + " " + i.Col2));
+                Assert.Equal(new[] { dwg + " acad.ctb" }, Host.Field<DwgListView>(f, "list").Drawings.Select(i => i.Path + " " + i.Col2));
             }
         }
 
