@@ -21,7 +21,7 @@ namespace BraroRen
             // Registered before anything else so that later steps referencing these assemblies can
             // resolve them.
             AppDomain.CurrentDomain.AssemblyResolve += OnResolve;
-            try { Util.Log("Initialize  v1.0.0  " + Util.RuntimeInfo() + "  " + LicenseGate.StatusLine()); } catch { }
+            try { Util.Log("Initialize  v" + Util.Version + "  " + Util.RuntimeInfo() + "  " + LicenseGate.StatusLine()); } catch { }
             try { RibbonUi.Install(); } catch (Exception ex) { Util.Log("ribbon: " + ex); }
             try
             {

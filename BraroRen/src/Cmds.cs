@@ -1,7 +1,6 @@
 using System;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Runtime;
-using AcRib = Autodesk.Windows.RibbonTab;
 
 namespace BraroRen
 {
@@ -26,7 +25,7 @@ namespace BraroRen
         {
             // Ungated as well: prints version, runtime and licence status to the command line.
             Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage(
-                "\nPELVOVAN PLOT v1.0.0  /  " + Util.RuntimeInfo() + "  /  " + LicenseGate.StatusLine() + "\n");
+                "\nPELVOVAN PLOT v" + Util.Version + "  /  " + Util.RuntimeInfo() + "  /  " + LicenseGate.StatusLine() + "\n");
         }
 
         [CommandMethod("IJDIAG")]
@@ -36,10 +35,10 @@ namespace BraroRen
             {
                 var r = Autodesk.Windows.ComponentManager.Ribbon;
                 Util.Log("diag: ribbon=" + (r != null) + " tabs=" + r?.Tabs.Count + " active=" + r?.ActiveTab?.Title);
-                foreach (AcRib t in r.Tabs)
+                foreach (Autodesk.Windows.RibbonTab t in r.Tabs)
                 {
                     // Only the add-in's own tab is inspected. Other tabs are skipped.
-                    if (t.Id != "BRAROREN_TAB") continue;
+                    if (t.Id != RibbonUi.TabId) continue;
                     Util.Log("diag: tab visible=" + t.IsVisible + " enabled=" + t.IsEnabled + " panels=" + t.Panels.Count + " active=" + t.IsActive);
                     foreach (var p in t.Panels)
                         Util.Log("diag:  panel " + p.Source.Title + " items=" + p.Source.Items.Count + " vis=" + p.IsVisible);

@@ -42,8 +42,7 @@ namespace BraroRen {
             if (app == null) return null;
             try {
                 dynamic x = app;
-                object sel = x.Selection;
-                object v = ((dynamic)sel).Value2;
+                object v = x.Selection.Value2;
                 // Value2 is a 2-D array for a multi-cell range and a single value for one cell.
                 object[,] arr = v as object[,];
                 if (arr != null) {

@@ -79,9 +79,8 @@ static class Program
         // 이름 바뀐 예전 묶음(*.Bundle)은 치운다.
         foreach (string old in OldBundles)
         {
-            string od = Path.Combine(root, old);
             // Old bundle folders are removed silently. A failure here does not stop the install.
-            TryDelete(od);
+            TryDelete(Path.Combine(root, old));
         }
         string dest = Path.Combine(root, BundleName);
         // The old folder is removed before extracting so files dropped from the new bundle do not
