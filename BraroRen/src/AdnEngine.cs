@@ -48,7 +48,7 @@ public static partial class AdnEngine {
   default: return (n < S.Excel.Count) ? S.Excel[n] : "";
  } }
  public static void Run(AdnJob job) {
-  AdnSettings S = job.S; int counter = 0;
+  int counter = 0;
   foreach (DwgItem it in job.Files) {
    if (job.Cancelled()) return;
    job.Status(it.Name + " 처리 중...");

@@ -15,8 +15,8 @@ using WinFormsFormStartPosition = System.Windows.Forms.FormStartPosition;
 using WinFormsAutoScaleMode = System.Windows.Forms.AutoScaleMode;
 using WinFormsContextMenuStrip = System.Windows.Forms.ContextMenuStrip;
 using WinFormsView = System.Windows.Forms.View;
-using WinFormsToolStripMenu = System.Windows.Forms.ToolStripMenuItem;
-using WinFormsActiveForm = System.Windows.Forms.Form;
+using WinFormsToolStripMenuItem = System.Windows.Forms.ToolStripMenuItem;
+using WinFormsForm = System.Windows.Forms.Form;
 
 namespace BraroRen
 {
@@ -40,7 +40,7 @@ namespace BraroRen
         System.Windows.Forms.CheckBox chkIncr, chkReplace;
         System.Windows.Forms.NumericUpDown numStart, numDigits;
         System.Windows.Forms.Button btnExcel;
-        System.Windows.Forms.Label lblStartV, lblDigits, lblPrev0;
+        System.Windows.Forms.Label lblStartV, lblDigits, lblPreviewCaption;
         bool loadingUi;
 
         public AdnForm(AdnState st, AdnRegistry rg)
@@ -58,13 +58,13 @@ namespace BraroRen
             this.AutoScaleDimensions = new System.Drawing.SizeF(96f, 96f);
             this.AutoScaleMode = WinFormsAutoScaleMode.Dpi;
 
-            // Both Load and control events run with this flag set, so UpdatePreview does nothing
-            // until every control holds its stored value. Without it, setting cbMode during Load
-            // would run Capture0 and copy the still-empty prefix, text and number boxes into S
-            // before Load reads them back.
+            // Both LoadUi and control events run with this flag set, so UpdatePreview does nothing
+            // until every control holds its stored value. Without it, setting cbMode during LoadUi
+            // would run CapturePreview and copy the still-empty prefix, text and number boxes into S
+            // before LoadUi reads them back.
             loadingUi = true;
             Build();
-            Load();
+            LoadUi();
             loadingUi = false;
             UpdateUi();
         }
@@ -91,8 +91,8 @@ namespace BraroRen
             numStart = Ui.Num(s1, Ui.After(lblStartV, 6), 118, 70, 1, 0, 999999, 0);
             lblDigits = Ui.Lbl(s1, "자릿수 :", Ui.After(numStart, 16), 122, 0, 17, false);
             numDigits = Ui.Num(s1, Ui.After(lblDigits, 6), 118, 52, 1, 1, 9, 0);
-            lblPrev0 = Ui.Lbl(s1, "입력 예시 :", 10, 152, 0, 17, false);
-            lblPreview = Ui.Lbl(s1, "", Ui.After(lblPrev0, 6), 152, 280, 17, true);
+            lblPreviewCaption = Ui.Lbl(s1, "입력 예시 :", 10, 152, 0, 17, false);
+            lblPreview = Ui.Lbl(s1, "", Ui.After(lblPreviewCaption, 6), 152, 280, 17, true);
             chkReplace = Ui.Chk(s1, "이미 적힌 번호는 덮어쓰기", 10, 176, 0, true, null);
             txtPrefix.TextChanged += delegate { UpdatePreview(); };
             txtStart.TextChanged += delegate { UpdatePreview(); };
@@ -151,7 +151,7 @@ namespace BraroRen
             System.Windows.Forms.Label l2 = Ui.Lbl(s4, "방향 :", 10, 32, 0, 17, false);
             Parts.OrderRadios(s4, Ui.After(l2, 8), 30, rbOrder, 0, 10);
             System.Windows.Forms.Label l3 = Ui.Lbl(s4, "기준점 :", 10, 64, 0, 17, false);
-            cbBasis = Ui.Cmb(s4, Ui.After(l3, 8), 60, 150, Parts.BasisItemsAdn, 0, true);
+            cbBasis = Ui.Cmb(s4, Ui.After(l3, 8), 60, 150, Parts.BasisItems, 0, true);
             System.Windows.Forms.Label l4 = Ui.Lbl(s4, "허용 오차 :", Ui.After(cbBasis, 14), 64, 0, 17, false);
             txtTol = Ui.Txt(s4, Ui.After(l4, 8), 60, 60, "10", false);
 
@@ -163,7 +163,7 @@ namespace BraroRen
                 Ui.Fb("모든 도곽에 입력", delegate { Execute(false); }, true, true));
         }
 
-        void Load()
+        void LoadUi()
         {
             list.Drawings.Clear();
             list.Drawings.AddRange(state.LastList.Select(p => new DwgItem { Path = p }));
@@ -197,7 +197,7 @@ namespace BraroRen
             if (cbAngle.SelectedIndex < 0) cbAngle.SelectedIndex = 0;
             if (cbJust.SelectedIndex < 0) cbJust.SelectedIndex = 1;
 
-            // Load clears the list first, so the active drawing is added when the form appears
+            // LoadUi clears the list first, so the active drawing is added when the form appears
             // only if nothing was added in between.
             Shown += delegate {
                 if (list.Drawings.Count == 0) list.AddActive();
@@ -266,7 +266,7 @@ namespace BraroRen
             // Return early during construction; UpdateUi runs once after loading ends and builds
             // the first preview.
             if (loadingUi) return;
-            Capture0();
+            CapturePreview();
             // In spreadsheet mode the preview is the first cell followed by " ...", or empty if no
             // cells have been read.
             lblPreview.Text = cbMode.SelectedIndex == 2
@@ -278,7 +278,7 @@ namespace BraroRen
         /// Copies only the fields that TextFor and the spreadsheet preview read, so the preview
         /// follows the controls without saving state or the registry on every keystroke.
         /// </summary>
-        void Capture0()
+        void CapturePreview()
         {
             S.Mode = cbMode.SelectedIndex;
             S.Prefix = txtPrefix.Text;
@@ -410,10 +410,10 @@ namespace BraroRen
     public class AdnRegForm : System.Windows.Forms.Form
     {
         readonly AdnRegistry reg;
-        readonly WinFormsActiveForm owner;
+        readonly WinFormsForm owner;
         System.Windows.Forms.ListView lv;
 
-        public AdnRegForm(AdnRegistry r, WinFormsActiveForm o)
+        public AdnRegForm(AdnRegistry r, WinFormsForm o)
         {
             this.reg = r;
             this.owner = o;
@@ -437,7 +437,7 @@ namespace BraroRen
             lv.Columns.Add("종류", 90);
             lv.Columns.Add("원본 파일", 110);
             WinFormsContextMenuStrip cm = new WinFormsContextMenuStrip { Font = Ui.F };
-            WinFormsToolStripMenu del = new WinFormsToolStripMenu("목록에서 지우기");
+            WinFormsToolStripMenuItem del = new WinFormsToolStripMenuItem("목록에서 지우기");
             del.Click += delegate {
                 // Remove from the highest index down so each removal leaves the lower indices
                 // still pointing at the same frames. This relies on Fill listing reg.Frames in

@@ -85,11 +85,11 @@ namespace BraroRen
                     if (!Frames.NameEq(DwgUtil.EffName(br, tr), n.AttrBlock)) continue;
                     // Only the insertion point is tested, so a block hanging outside the frame
                     // still counts if its point is inside.
-                    var axis = br.Position.TransformBy(gx);
-                    if (axis.X < rx0 - 1e-6 || axis.X > rx1 + 1e-6 || axis.Y < ry0 - 1e-6 || axis.Y > ry1 + 1e-6) continue;
+                    var pos = br.Position.TransformBy(gx);
+                    if (pos.X < rx0 - 1e-6 || pos.X > rx1 + 1e-6 || pos.Y < ry0 - 1e-6 || pos.Y > ry1 + 1e-6) continue;
                     // Manhattan distance in frame block coordinates. AX,AY at (0,0) and a point at
                     // (3,4) give 7. Strict < keeps the first block found on a tie.
-                    double d = Math.Abs(axis.X - n.AX) + Math.Abs(axis.Y - n.AY);
+                    double d = Math.Abs(pos.X - n.AX) + Math.Abs(pos.Y - n.AY);
                     if (d < bestD) { bestD = d; best = br; }
                 }
                 catch (Exception ex) { Util.Log("FindAttrBlock 블록 건너뜀 (" + id.Handle + "): " + ex.Message); continue; }

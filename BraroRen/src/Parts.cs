@@ -16,7 +16,6 @@ namespace BraroRen
     {
         /// <summary>FrameInst.KeyPoint 의 기준 0~4 와 같은 순서.</summary>
         public static readonly string[] BasisItems = { "왼쪽 아래 모서리", "왼쪽 위 모서리", "오른쪽 아래 모서리", "오른쪽 위 모서리", "삽입점" };
-        public static readonly string[] BasisItemsAdn = BasisItems;
 
         /// <summary>색 목록: ByLayer, ByBlock, 그다음 AutoCAD 색 번호 1~7 순서.</summary>
         static readonly string[] ColorItems = { "ByLayer", "ByBlock", "빨강", "노랑", "초록", "하늘", "파랑", "자홍", "흰색" };

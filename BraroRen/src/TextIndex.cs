@@ -100,8 +100,7 @@ namespace BraroRen
                     p = new Point3d((ext.MinPoint.X + ext.MaxPoint.X) / 2, (ext.MinPoint.Y + ext.MaxPoint.Y) / 2, 0);
                 }
                 catch { return; }
-                var wp = p.TransformBy(xf);
-                Items.Add(new TextItem { P = wp, S = text, Block = blockName });
+                Items.Add(new TextItem { P = p.TransformBy(xf), S = text, Block = blockName });
             }
             catch { }
         }
