@@ -37,8 +37,8 @@ namespace BraroRen
                 // named, nothing is collected.
                 if (layerRequired && string.IsNullOrEmpty(layer)) continue;
                 var pl = ent as Polyline; if (pl == null) continue;
-                double[] bB;
-                if (IsRect(pl, out bB)) cand.Add(bB);
+                double[] box;
+                if (IsRect(pl, out box)) cand.Add(box);
             }
             cand = cand.Where(a => (a[2] - a[0]) > 1e-6 && (a[3] - a[1]) > 1e-6).ToList(); // 面積ゼロを除外
             foreach (var a in cand)

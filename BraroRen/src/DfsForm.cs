@@ -19,7 +19,7 @@ namespace BraroRen
         /// </summary>
         public DfsForm()
         {
-            Text = "PELVOVAN PLOT - " + "도곽 축척 조회";
+            Text = "PELVOVAN PLOT - 도곽 축척 조회";
             Font = Ui.F;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = MinimizeBox = false;
@@ -39,10 +39,9 @@ namespace BraroRen
             // 용지 크기 — 2열로 벌려 놓아 글자가 잘리지 않게 한다.
             for (int i = 0; i < 5; i++)
             {
-                // Two columns of five buttons: rf is the column and rr the row, so index 3 (A3)
-                // sits at column 1, row 1, x 136, y 58.
-                int rf = i % 2, rr = i / 2;
-                rbSize[i] = ToggleBtn(gSize, LandLabel[i], 10 + rf * 126, 28 + rr * 30, 120, i == 3);
+                // Two columns of five buttons, so index 3 (A3) sits at column 1, row 1, x 136, y 58.
+                int col = i % 2, row = i / 2;
+                rbSize[i] = ToggleBtn(gSize, LandLabel[i], 10 + col * 126, 28 + row * 30, 120, i == 3);
             }
             // 용지 방향에 따라 용지 크기 표기를 바꾼다
             rbH.CheckedChanged += delegate { UpdateLabels(); };
@@ -102,7 +101,7 @@ namespace BraroRen
         };
 
         /// <summary>
-        /// This is -1 when no size button is checked, and Show2 then shows nothing.
+        /// This is -1 when no size button is checked, and ShowScale then shows nothing.
         /// </summary>
         private int SizeIndex
         {
@@ -129,7 +128,7 @@ namespace BraroRen
             return landscape ? lo / SizeMm[sizeIdx][1] : hi / SizeMm[sizeIdx][0];
         }
 
-        private void Show2(double w, double h)
+        private void ShowScale(double w, double h)
         {
             // The scale reaches the text box before the editor echo, so a failing echo, for
             // example with no active document, still leaves the result visible.
@@ -229,7 +228,7 @@ namespace BraroRen
         {
             // 화면에서 재는 동안 창을 숨겼다가 돌아온다
             double w = 0, h = 0; bool ok = false;
-            // w, h and ok are captured by the delegate, and Show2 runs only after the dialog is
+            // w, h and ok are captured by the delegate, and ShowScale runs only after the dialog is
             // shown again.
             Ui.WhileHidden<object>(this, delegate
             {
@@ -242,7 +241,7 @@ namespace BraroRen
                 }
                 return null;
             });
-            if (ok) Show2(w, h);
+            if (ok) ShowScale(w, h);
         }
 
         private void PickObj()
@@ -272,7 +271,7 @@ namespace BraroRen
                 }
                 return null;
             });
-            if (ok) Show2(w, h);
+            if (ok) ShowScale(w, h);
         }
     }
 }

@@ -362,13 +362,12 @@ namespace BraroRen
                 if (picked.Count == 0) return;
 
                 job.OnlyHandles = picked;
-                var dw = job.Files;
                 // In this mode only the active drawing is processed, because the handles belong to
                 // it. Its list item is reused when present so the result column updates; otherwise
                 // a temporary item is used and not added to the list.
                 DwgItem cur = list.Drawings.FirstOrDefault(i => DwgSession.SamePath(i.Path, doc.Name));
                 if (cur == null) { cur = new DwgItem(); cur.Path = doc.Name; }
-                dw.Add(cur);
+                job.Files.Add(cur);
             }
             else job.Files.AddRange(list.Drawings);
 
