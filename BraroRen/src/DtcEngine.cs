@@ -147,11 +147,11 @@ namespace BraroRen
         public static int DrawInDrawing(DtcJob job, Point3d topLeft)
         {
             DtcSettings S = job.S;
-            var acad = AcAp.DocumentManager.MdiActiveDocument;
-            Database db = acad.Database;
+            var doc = AcAp.DocumentManager.MdiActiveDocument;
+            Database db = doc.Database;
             List<List<string>> t = Table(job, out var cols);
             double h = S.TextH;
-            double lift = S.RowK * S.TextH;
+            double rowH = S.RowK * S.TextH;
             // Column widths are multiples of the text height, with at least 1. A width of 5 with
             // height 2.5 gives 12.5.
             double[] w = cols.Select(c => Math.Max(1, c.Width) * h).ToArray();
@@ -163,7 +163,7 @@ namespace BraroRen
             // For example, 25 rows with a limit of 10 make 3 pages, and an empty table still draws
             // one header-only page.
             int pages = Math.Max(1, (int)Math.Ceiling(n / (double)lim));
-            using (acad.LockDocument())
+            using (doc.LockDocument())
             {
                 using (Transaction tr = db.TransactionManager.StartTransaction())
                 {
@@ -176,15 +176,15 @@ namespace BraroRen
                     {
                         // Pages are laid out left to right with a gap of two row heights between
                         // them.
-                        double L = topLeft.X + pg * (totW + 2 * lift), T = topLeft.Y;
+                        double L = topLeft.X + pg * (totW + 2 * rowH), T = topLeft.Y;
                         int from = pg * lim, count = Math.Min(lim, n - from); if (count < 0) count = 0;
                         int rows = count + 1;
                         // Each page repeats the header row, so it needs rows + 1 horizontal lines.
-                        for (int i = 0; i <= rows; i++) { AddLine(tr, db, btr, new Point3d(L, T - i * lift, 0), new Point3d(L + totW, T - i * lift, 0), lay, lc); made++; }
+                        for (int i = 0; i <= rows; i++) { AddLine(tr, db, btr, new Point3d(L, T - i * rowH, 0), new Point3d(L + totW, T - i * rowH, 0), lay, lc); made++; }
                         double x = L;
                         for (int j = 0; j <= cols.Count; j++)
                         {
-                            AddLine(tr, db, btr, new Point3d(x, T, 0), new Point3d(x, T - rows * lift, 0), lay, lc); made++;
+                            AddLine(tr, db, btr, new Point3d(x, T, 0), new Point3d(x, T - rows * rowH, 0), lay, lc); made++;
                             if (j < cols.Count) x += w[j];
                         }
                         for (int rr = 0; rr < rows; rr++)
@@ -197,7 +197,7 @@ namespace BraroRen
                             {
                                 string v = j < row.Count ? row[j] : "";
                                 if (!string.IsNullOrEmpty(v))
-                                { AddText(tr, db, btr, new Point3d(x + w[j] / 2, T - rr * lift - lift / 2, 0), v, h, tlay, tc, styId); made++; }
+                                { AddText(tr, db, btr, new Point3d(x + w[j] / 2, T - rr * rowH - rowH / 2, 0), v, h, tlay, tc, styId); made++; }
                                 x += w[j];
                             }
                         }
@@ -246,7 +246,7 @@ namespace BraroRen
                     // The text format is set before the values are written, so entries such as
                     // leading-zero numbers stay text.
                     dest.NumberFormat = "@"; dest.Value2 = data;
-                    if (S.XlsLines) { dynamic b = dest.Borders; b.LineStyle = 1; }
+                    if (S.XlsLines) dest.Borders.LineStyle = 1;
                     dynamic head = ws.Range(ws.Cells[r0, c0], ws.Cells[r0, c0 + cols - 1]);
                     head.Font.Bold = true; head.HorizontalAlignment = -4108;
                     dest.EntireColumn.AutoFit();
