@@ -383,12 +383,12 @@ namespace BraroRen
                     {
                         try
                         {
-                            var z = ColorOverride.Apply(sess.Db);
-                            sess.ColorFix = z;
-                            if (z.Count > 0)
+                            var fix = ColorOverride.Apply(sess.Db);
+                            sess.ColorFix = fix;
+                            if (fix.Count > 0)
                             {
-                                ed?.WriteMessage("\n[" + style + "] 트루컬러(RGB) 객체 " + z.Count + "개를 출력하는 동안만 검정 계열로 바꿉니다 (도면 원본은 그대로).");
-                                Util.Log("true color override " + fitem.Name + ": " + z.Count);
+                                ed?.WriteMessage("\n[" + style + "] 트루컬러(RGB) 객체 " + fix.Count + "개를 출력하는 동안만 검정 계열로 바꿉니다 (도면 원본은 그대로).");
+                                Util.Log("true color override " + fitem.Name + ": " + fix.Count);
                             }
                         }
                         catch (Exception ex) { Util.Log("true color override: " + ex.Message); }
@@ -551,8 +551,7 @@ namespace BraroRen
             MplSettings S = job.S;
             string ext = Extension(S);
             bool toFile = S.ToFile;
-            bool pdf = IsPdf(S);
-            bool perPage = toFile && pdf && S.PdfMerge && S.MergePerFile; // true 면 도면마다 하나로 합침
+            bool mergePerFile = toFile && IsPdf(S) && S.PdfMerge && S.MergePerFile; // true 면 도면마다 하나로 합침
             // Views are made before the first plot and removed in finally even if plotting throws.
             PrepareViews(sess, pages);
             try
@@ -563,7 +562,7 @@ namespace BraroRen
                     // collate setting.
                     DoPlot(job, sess.Db, pages, sess.BaseName, null, false, S.Copies, S.Collate, fileNo, total, job.PageStart);
                 }
-                else if (perPage)
+                else if (mergePerFile)
                 {
                     // 페이지마다 따로 출력하고(별도 파일을 남길 때), 마지막에 모두 합쳐 하나의 PDF 를 만든다.
                     string dir = OutDirFor(S, sess.Path);
@@ -670,7 +669,7 @@ namespace BraroRen
             if (!pages.Any(NeedsView)) return;
             // Only an open document is locked. A drawing without one gets NoLock so the same using
             // block applies.
-            using (var L = (sess.Doc != null) ? (IDisposable)sess.Doc.LockDocument() : new NoLock())
+            using ((sess.Doc != null) ? (IDisposable)sess.Doc.LockDocument() : new NoLock())
             using (Transaction tr = sess.Db.TransactionManager.StartTransaction())
             {
                 ViewTable vt = (ViewTable)tr.GetObject(sess.Db.ViewTableId, OpenMode.ForWrite);
@@ -715,7 +714,7 @@ namespace BraroRen
             if (names.Count == 0) return;
             try
             {
-                using (var L = (sess.Doc != null) ? (IDisposable)sess.Doc.LockDocument() : new NoLock())
+                using ((sess.Doc != null) ? (IDisposable)sess.Doc.LockDocument() : new NoLock())
                 using (Transaction tr = sess.Db.TransactionManager.StartTransaction())
                 {
                     ViewTable vt = (ViewTable)tr.GetObject(sess.Db.ViewTableId, OpenMode.ForRead);
@@ -762,7 +761,7 @@ namespace BraroRen
             // count does the rest. Example: 3 pages, 2 copies, collated gives 6 pages in the order
             // 1,2,3,1,2,3; uncollated gives 3 pages with a copy count of 2.
             int copyCount = (collate && copies > 1) ? copies : 1;
-            int useN = (collate && copies > 1) ? 1 : Math.Max(1, copies); // 한 부씩 묶지 않으면 문서 복사 매수로
+            int docCopies = (collate && copies > 1) ? 1 : Math.Max(1, copies); // 한 부씩 묶지 않으면 문서 복사 매수로
             using (PlotEngine pe = PlotFactory.CreatePublishEngine())
             {
                 pe.BeginPlot(null, null);
@@ -807,7 +806,7 @@ namespace BraroRen
                             // count and output file cover every later page.
                             if (!docBegun)
                             {
-                                pe.BeginDocument(pi, docName, null, useN, toFile, outFile);
+                                pe.BeginDocument(pi, docName, null, docCopies, toFile, outFile);
                                 docBegun = true;
                             }
 

@@ -11,9 +11,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using App = Autodesk.AutoCAD.ApplicationServices.Application;
 using Ap = Autodesk.AutoCAD.ApplicationServices;
-using DbDoc = Autodesk.AutoCAD.DatabaseServices;
 
 namespace BraroRen
 {
@@ -308,7 +306,7 @@ namespace BraroRen
             // A file picked from the style folder itself is not copied, because File.Copy onto the
             // same path throws.
             if (!string.Equals(Path.GetFullPath(f), Path.GetFullPath(dst), StringComparison.OrdinalIgnoreCase))
-              System.IO.File.Copy(f, dst, true);
+              File.Copy(f, dst, true);
             // last names the last file that copied without error. If none did, the list is not
             // refreshed.
             last = Path.GetFileName(f);
@@ -586,8 +584,7 @@ namespace BraroRen
         {
           var p1 = ed.GetPoint(new PromptPointOptions("\n출력 영역의 첫 모서리를 클릭 <끝내려면 Enter>: ") { AllowNone = true });
           if (p1.Status != PromptStatus.OK) break;
-          var pc = new PromptCornerOptions("\n반대쪽 모서리를 클릭: ", p1.Value) { UseDashedLine = true };
-          var p2 = ed.GetCorner(pc);
+          var p2 = ed.GetCorner(new PromptCornerOptions("\n반대쪽 모서리를 클릭: ", p1.Value) { UseDashedLine = true });
           if (p2.Status != PromptStatus.OK) break;
           Matrix3d ucs = ed.CurrentUserCoordinateSystem;
           // Picked points are in the current UCS. They are turned into world coordinates so
@@ -761,10 +758,9 @@ namespace BraroRen
         var sel = new HashSet<string>();
         Ui.WhileHidden<object>(this, delegate
         {
-          Editor selEd = doc.Editor;
           var pso = new PromptSelectionOptions { MessageForAdding = "\n출력할 도곽을 선택하세요: " };
           // Only block references (INSERT) can be selected as frames.
-          var sr = selEd.GetSelection(pso, new SelectionFilter(new[] { new TypedValue((int)DxfCode.Start, "INSERT") }));
+          var sr = doc.Editor.GetSelection(pso, new SelectionFilter(new[] { new TypedValue((int)DxfCode.Start, "INSERT") }));
           // Selected frames are passed to the job as handle strings of the active drawing.
           if (sr.Status == PromptStatus.OK) foreach (var id in sr.Value.GetObjectIds()) sel.Add(id.Handle.ToString());
           return null;

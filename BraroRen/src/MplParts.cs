@@ -46,7 +46,7 @@ namespace BraroRen
 
         public static ColorOverride Apply(Database db)
         {
-            ColorOverride z = new ColorOverride(db);
+            ColorOverride fix = new ColorOverride(db);
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
                 BlockTable bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
@@ -58,14 +58,14 @@ namespace BraroRen
                     {
                         Entity e = tr.GetObject(id, OpenMode.ForRead) as Entity;
                         if (e == null || !e.Color.IsByColor) continue;
-                        z.saved.Add(new KeyValuePair<ObjectId, AcColor>(id, e.Color));
+                        fix.saved.Add(new KeyValuePair<ObjectId, AcColor>(id, e.Color));
                         e.UpgradeOpen();
                         e.Color = AcColor.FromRgb(0, 0, 0);
                     }
                 }
                 tr.Commit();
             }
-            return z;
+            return fix;
         }
 
         public void Restore()

@@ -200,10 +200,9 @@ namespace BraroRen
             bool on = cur != null;
             // The name-rule group is enabled only when the user chooses to compose the name. The
             // digit count is enabled only when that box is off.
-            bool auto = on && chkUser.Checked;
             chkUser.Enabled = on;
             numDig.Enabled = on && !chkUser.Checked;
-            gName.Enabled = auto;
+            gName.Enabled = on && chkUser.Checked;
             bPrev.Enabled = on;
             bOk.Enabled = bCancel.Enabled = on;
             // Once a new pick is pending, picking again is blocked until it is saved or cancelled.
@@ -230,11 +229,10 @@ namespace BraroRen
                 if (!FramePicker.PickWindow("출력할 영역의 첫 모서리를 클릭",
                         "출력할 영역의 반대쪽 모서리를 클릭", out p1, out p2)) return null;
                 Win w = FramePicker.ToLocal(p, p1, p2);
-                string srcFile = Application.DocumentManager.MdiActiveDocument.Name;
                 def = new MplFrameDef { Geom = new FrameGeom {
                     BlockName = p.Name, Kind = "Block",
                     X1 = w.X1, Y1 = w.Y1, X2 = w.X2, Y2 = w.Y2,
-                    SourceFile = srcFile } };
+                    SourceFile = Application.DocumentManager.MdiActiveDocument.Name } };
                 return null;
             });
             if (def == null) return;
@@ -329,8 +327,7 @@ namespace BraroRen
                 // The inner block's origin is mapped to world coordinates and then into the
                 // frame's local coordinates. For an unrotated frame at unit scale inserted at
                 // (100,0) and an attribute block at (150,20), AX and AY become 50 and 20.
-                Point3d io = Point3d.Origin.TransformBy(q.X);
-                Point3d rel = io.TransformBy(p.X.Inverse());
+                Point3d rel = Point3d.Origin.TransformBy(q.X).TransformBy(p.X.Inverse());
                 ax = rel.X; ay = rel.Y;
                 return null;
             });

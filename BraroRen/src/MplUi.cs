@@ -8,7 +8,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
-using A = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcAp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace BraroRen
 {
@@ -154,7 +154,7 @@ namespace BraroRen
     {
         public static PickedRef PickBlock(string prompt, string mustBeName = null, bool needAttrs = false)
         {
-            Document doc = A.DocumentManager.MdiActiveDocument;
+            Document doc = AcAp.DocumentManager.MdiActiveDocument;
             Editor ed = doc.Editor;
             var po = new PromptEntityOptions("\n" + prompt + (mustBeName != null ? " (블록 이름 = " + mustBeName + ")" : "") + ": ") { AllowNone = false };
             po.SetRejectMessage("\n블록(또는 외부참조)만 선택할 수 있습니다.");
@@ -194,7 +194,7 @@ namespace BraroRen
         public static bool PickWindow(string p1Prompt, string p2Prompt, out Point3d a, out Point3d b)
         {
             a = b = Point3d.Origin;
-            Editor ed = A.DocumentManager.MdiActiveDocument.Editor;
+            Editor ed = AcAp.DocumentManager.MdiActiveDocument.Editor;
             int tries = 0;
             // After five degenerate windows the pick gives up and returns false. A cancelled
             // prompt returns false at once.
@@ -230,7 +230,7 @@ namespace BraroRen
 
         public static List<KeyValuePair<string, string>> AttrsOf(ObjectId id)
         {
-            Document doc = A.DocumentManager.MdiActiveDocument;
+            Document doc = AcAp.DocumentManager.MdiActiveDocument;
             using (doc.LockDocument())
             using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
                 return DwgUtil.Attrs((BlockReference)tr.GetObject(id, OpenMode.ForRead), tr);
