@@ -11,12 +11,10 @@ using Autodesk.AutoCAD.EditorInput;
 namespace BraroRen
 {
     /// <summary>속성 편집기 = 엑셀 왕복 (export→Excel→import).</summary>
+    // A modal dialog for one attribute export/import run. Controls are built in Build, filled
+    // from the saved settings in LoadUi, and written back in Capture.
     public partial class CalsForm : Form
     {
-        /// <summary>
-        /// Class comment: modal dialog for one attribute export/import run. Controls are built in
-        /// Build, filled from the saved settings in LoadUi, and written back in Capture.
-        /// </summary>
         private CalsState state;
         private CalsSettings S;
         private DwgListView list;
@@ -78,7 +76,7 @@ namespace BraroRen
 
             Section liSec = Ui.Grp(this, "대상 도면", 354, 8, 476, 318);
             string[] add = { "도면 추가", "폴더 추가", "지금 보는 도면", "열린 도면 전부" };
-            string[] addKind = { "도면 파일로 추가", "폴더로 도면 추가", "활성 도면 추가", "열린 도면 추가" };
+            string[] addKind = { DwgListView.AddFiles, DwgListView.AddFolder, DwgListView.AddActiveKey, DwgListView.AddOpen };
             for (int i = 0; i < 4; i++)
             {
                 // Copied into a per-iteration local because the for-loop variable is shared across

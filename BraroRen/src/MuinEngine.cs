@@ -212,10 +212,8 @@ namespace BraroRen
                                 { ScaleFactors = new Scale3d(sx, sy, sz) };
                                 ms.AppendEntity(br);
                                 tr.AddNewlyCreatedDBObject(br, true);
-                                // The two conditions together reduce to "block mode with Explode
-                                // on", for DWG and DXF alike.
-                                if (s.Kind == 0 && s.Explode && !file.Path.EndsWith(".dxf",
-                                    StringComparison.OrdinalIgnoreCase) || (s.Kind == 0 && s.Explode))
+                                // Block mode with Explode on, for DWG and DXF alike.
+                                if (s.Kind == 0 && s.Explode)
                                 {
                                     DBObjectCollection exp = new DBObjectCollection();
                                     br.Explode(exp);
