@@ -431,8 +431,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             DBObject m;
             if (map.TryGetValue(r, out m)) return m;
-            SymbolTable t = r is BlockTableRecord ? (SymbolTable)dst.blocks : r is LayerTableRecord ? dst.layers
-                : r is TextStyleTableRecord ? (SymbolTable)dst.styles : r is DimStyleTableRecord ? (SymbolTable)dst.dimStyles : dst.views;
+            SymbolTable t = r is BlockTableRecord ? dst.blocks : r is LayerTableRecord ? dst.layers
+                : r is TextStyleTableRecord ? dst.styles : r is DimStyleTableRecord ? (SymbolTable)dst.dimStyles : dst.views;
             ObjectId here = t.Find(r.Name);
             if (!here.IsNull) { map[r] = here.Obj; return here.Obj; }
             var n = (SymbolTableRecord)Activator.CreateInstance(r.GetType(), true);
