@@ -202,8 +202,7 @@ namespace BraroRen
             {
                 PromptPointResult r1 = ed.GetPoint("\n" + p1Prompt + ": ");
                 if (r1.Status != PromptStatus.OK) return false;
-                var po = new PromptCornerOptions("\n" + p2Prompt + ": ", r1.Value) { UseDashedLine = true };
-                PromptPointResult r2 = ed.GetCorner(po);
+                PromptPointResult r2 = ed.GetCorner(new PromptCornerOptions("\n" + p2Prompt + ": ", r1.Value) { UseDashedLine = true });
                 if (r2.Status != PromptStatus.OK) return false;
                 // Corners are compared in UCS, as returned by the prompt. For example, (0,0) and
                 // (100,0) are rejected because the window has zero height.
